@@ -1,0 +1,35 @@
+using System;
+
+namespace Calvoro.PT.Transport
+{
+    public class TransportException : Exception
+    {
+        public TransportException(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Carries the address value given by the thrower. It can only be set at construction.
+    /// </summary>
+    public class ProgrammingCommandExcpetion : TransportException
+    {
+        public int LastAddressProcessed { get; private set; }
+        public ProgrammingCommandExcpetion(string message, int lastAddressProcessed) : base(message)
+        {
+            this.LastAddressProcessed = lastAddressProcessed;
+        }
+    }
+
+    public class NackResponseException : TransportException
+    {
+        /// <summary>
+        /// Unlike LastAddressProcessed, this value can be changed after construction.
+        /// </summary>
+        public int NackResponseType { get; set; }
+        public NackResponseException(string message, int nackResponseType) : base(message)
+        {
+            NackResponseType = nackResponseType;
+        }
+    }
+};
