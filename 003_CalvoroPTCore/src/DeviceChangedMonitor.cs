@@ -3,6 +3,7 @@ using System;
 using System.Reflection;
 using System.Threading;
 using Calvoro.PT.Transport;
+using CP210x = Calvoro.PT.Transport.CP210x;
 
 namespace Calvoro.PT.Core
 {

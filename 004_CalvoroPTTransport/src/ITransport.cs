@@ -4,7 +4,9 @@ namespace Calvoro.PT.Transport
 {
     public enum MessageID
     {
-        AckMsgID
+        AckMsgID,
+        ACK = AckMsgID,
+        MsgID_Progress = AckMsgID
     }
 
     /// <summary>

@@ -31,5 +31,9 @@ namespace Calvoro.PT.Transport
         {
             NackResponseType = nackResponseType;
         }
+
+        public NackResponseException(string message, uint nackResponseType) : this(message, (int)nackResponseType)
+        {
+        }
     }
 };

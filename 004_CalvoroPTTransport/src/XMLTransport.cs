@@ -5,9 +5,6 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 
-using Calvoro.PT.Common.NewModel.Descriptors;
-using Calvoro.PT.Common.NewModel.UsbInterface;
-using Calvoro.PT.Classes;
 
 namespace Calvoro.PT.Transport
 {

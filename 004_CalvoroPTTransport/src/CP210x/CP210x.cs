@@ -1,6 +1,5 @@
 using System;
 
-using Calvoro.PT.Classes;
 
 namespace Calvoro.PT.Transport.CP210x
 {
