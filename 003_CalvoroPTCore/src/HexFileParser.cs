@@ -87,7 +87,7 @@ namespace Calvoro.PT.Core
                 }
                 if (!DisableCRC)
                 {
-                    if (Utils.GetBinaryData(line.Substring(1)).Sum() != 0)
+                    if ((Utils.GetBinaryData(line.Substring(1)).Sum() & 0xFF) != 0)
                     {
                         throw new IncorrectCrcException("Incorrect record CRC");
                     }
@@ -104,7 +104,7 @@ namespace Calvoro.PT.Core
                         // not from the line length.
                         var payload = Utils.GetBinaryData(line.Substring(DataOffset, numBytes * 2));
                         var recordAddr = address + recordAddress;
-                        data.AddRecord(payload, recordAddr);
+                        data.AddRecord(payload.ToArray(), recordAddr);
                         break;
                     case 1:
                         // End-of-file record; anything after it is never read.

@@ -2,6 +2,7 @@ using Calvoro.PT.Transport;
 using log4net;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;

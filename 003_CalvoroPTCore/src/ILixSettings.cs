@@ -1,4 +1,3 @@
-using LixFile;
 using System.Collections.ObjectModel;
 using System.Linq;
 
@@ -38,7 +37,7 @@ namespace Calvoro.PT.Core
         /// Add an entry to the list of existing targets;
         /// </summary>
         /// <param name="newTarget">The target to add</param>
-        void AddTarget(ILixSettingsEntry newTarget, bool isExpert);
+        void AddTarget(ILixSettingsEntry newTarget, bool isExpert = false);
 
         /// <summary>
         /// Adds the target received from the cloud service

@@ -1,4 +1,4 @@
-using LixFile;
+using static Calvoro.PT.Core.LixFile;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -138,7 +138,7 @@ namespace Calvoro.PT.Core
         /// Sets the external file names used for extended flash and whether they can be selected
         /// for upload.
         /// </summary>
-        void UpdateExternalFileInfo(List<string> fileNames, bool selectable);
+        void UpdateExternalFileInfo(List<string> fileNames, bool selectable = true);
 
         /// <summary>
         /// Applies the VECT, STAT and UCFG configuration values from the lix configuration data.

@@ -1,4 +1,3 @@
-using LixFile;
 using System;
 
 namespace Calvoro.PT.Core
@@ -40,7 +39,7 @@ namespace Calvoro.PT.Core
         /// Called when the document to be programmed is finished
         /// </summary>
         /// <param name="lixFile">An instance of the LIX file calling the method, with the desired data.</param>
-        void OnLixHexFileLoaded(LixFile.LixFile lixFile);
+        void OnLixHexFileLoaded(LixFile lixFile);
 
         /// <summary>
         /// Called when the hex file is compared to the UP/DB

@@ -57,7 +57,7 @@ namespace Calvoro.PT.Core
         /// </summary>
         /// <param name="error">Has the operation ended in an error (true) or not (false).</param>
         /// <param name="transportErrorCode">Detailed error code if error (0 otherwise).</param>
-        void OnOperationFinished(bool error, uint transportErrorCode);
+        void OnOperationFinished(bool error, uint transportErrorCode = 0);
 
         /// <summary>
         /// Reports the establishment of a connection
@@ -68,14 +68,14 @@ namespace Calvoro.PT.Core
         /// <summary>
         /// Reports that the LIX file is loaded from disk
         /// </summary>
-        /// <param name="error">if true, then an error occurred during loading.</param>
-        void LixFileLoaded(bool error);
+        /// <param name="isError">if true, then an error occurred during loading.</param>
+        void LixFileLoaded(bool isError);
 
         /// <summary>
         /// Indicates that checks are finished
         /// </summary>
-        /// <param name="error">if true, then an error occurred performing the check</param>
-        void CheckFinished(bool error);
+        /// <param name="isError">if true, then an error occurred performing the check</param>
+        void CheckFinished(bool isError);
 
         /// <summary>
         /// Reports that a device was disconnected.
