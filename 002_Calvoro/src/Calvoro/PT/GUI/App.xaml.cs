@@ -23,6 +23,7 @@ namespace Calvoro.PT.GUI
             {
                 MessageBox.Show("Another instance of PT is running. Please, close it before starting a new session", "Programming Tool", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Shutdown();
+                return;
             }
 
             bool showFastModeWarning = AppConfigHelper.GetBoolValueSetting("ShowFastModeWarning", true);
@@ -42,8 +43,8 @@ namespace Calvoro.PT.GUI
 
 
                 // Arguments are lower-cased before matching, so switches match in any case. File
-                // paths and port names are also passed on in lower case, e.g. "-port:COM3" gives
-                // "com3".
+                // paths are also passed on in lower case; port names are upper-cased again, as the
+                // port list holds them, e.g. "-port:com3" gives "COM3".
                 string arg = s.ToLower();
                 if (arg == @"\plus" || arg == @"\\plus" || arg == @"/plus" || arg == @"//plus")
                 {
@@ -59,7 +60,7 @@ namespace Calvoro.PT.GUI
                 }
                 else if (arg.Contains("/port:") || arg.Contains("-port:"))
                 {
-                    selectedPort = arg.Replace("-port:", string.Empty).Replace("/port:", string.Empty);
+                    selectedPort = arg.Replace("-port:", string.Empty).Replace("/port:", string.Empty).ToUpper();
                 }
                 else if (arg.Contains(".lix"))
                 {

@@ -97,10 +97,10 @@ namespace Calvoro.PT.GUI
 
             showFastModeWarning_ = showFastModeWarning;
 
-            // Firmware upload is offered only in expert-plus mode. The settings menu is hidden
-            // here in every mode.
+            // Firmware upload is offered only in expert-plus mode. The settings menu holds the
+            // cloud settings, so it shows with the cloud tab.
             uploadFirmwareItem.Visibility = expertPlusEnabledFlag ? Visibility.Visible : Visibility.Collapsed;
-            settingsItem.Visibility = Visibility.Collapsed;
+            settingsItem.Visibility = showCloudTab ? Visibility.Visible : Visibility.Collapsed;
             
             this.ShowCloudTab = showCloudTab;
         }
@@ -272,6 +272,8 @@ namespace Calvoro.PT.GUI
 
         public async Task ConnectionEstablished(string portName)
         {
+            // The box's content is read once its firmware is settled.
+            await Dispatcher.InvokeAsync(() => portNameToWorkspaceDict_[portName].StartWorkspace());
         }
 
         public void LixFileLoaded(bool error)
@@ -585,7 +587,7 @@ namespace Calvoro.PT.GUI
             var result = dialog.ShowDialog();
             if (result.HasValue && result.Value)
             {
-                AppConfigHelper.SaveAzureDownloadFunctionCode(PTGUI.Services.EncryptingService.EncryptString(dialog.CodeValue));
+                AppConfigHelper.SaveAzureDownloadFunctionCode(dialog.CodeValue);
             }
         }
 
