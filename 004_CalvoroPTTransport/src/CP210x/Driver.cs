@@ -77,18 +77,23 @@ namespace Calvoro.PT.Transport.CP210x
                     continue;
                 }
 
-                string registryPath = @"System\CurrentControlSet\Enum\USB\" + parts[4] + @"\" + parts[5] + @"\Device Parameters";
-
-                RegistryKey pKey = Registry.LocalMachine.OpenSubKey(registryPath);
-                if (pKey == null)
+                // Off Windows there is no registry: the port name is the device's serial number.
+                string portName = device.deviceSerialNumber.ToString();
+                if (OperatingSystem.IsWindows())
                 {
-                    log.Error(String.Format(@"Failed to get registry value HKLM\{0}", registryPath));
-                    continue;
-                }
+                    string registryPath = @"System\CurrentControlSet\Enum\USB\" + parts[4] + @"\" + parts[5] + @"\Device Parameters";
 
-                // PortName under Device Parameters holds the serial port name used as the
-                // dictionary key.
-                string portName = pKey.GetValue("PortName").ToString();
+                    RegistryKey pKey = Registry.LocalMachine.OpenSubKey(registryPath);
+                    if (pKey == null)
+                    {
+                        log.Error(String.Format(@"Failed to get registry value HKLM\{0}", registryPath));
+                        continue;
+                    }
+
+                    // PortName under Device Parameters holds the serial port name used as the
+                    // dictionary key.
+                    portName = pKey.GetValue("PortName").ToString();
+                }
 
                 var portInfo = new PortInfo()
                 {
