@@ -90,12 +90,13 @@ namespace Calvoro.PT.ConsoleApp.Services
         {
             _deviceChangedMonitor = DeviceChangedMonitor.Instance;
             _deviceChangedMonitor.DeviceChangeDetected += OnDeviceChanged;
-            _deviceChangedMonitor.Start();
             Console.WriteLine("Waiting for device connection...");
             // One-shot timer: a period of Infinite means the callback fires at most once, after
-            // ConnectionEstablishedTimeout.
+            // ConnectionEstablishedTimeout. Made before the monitor starts, so that the first
+            // device event finds it to cancel.
             _connectionEstablishedTimer = new System.Threading.Timer(ConnectionEstablishedTimerCallback, null,
                 ConnectionEstablishedTimeout, System.Threading.Timeout.Infinite);
+            _deviceChangedMonitor.Start();
         }
 
         /// <summary>
@@ -260,7 +261,7 @@ namespace Calvoro.PT.ConsoleApp.Services
         {
             if (error)
             {
-                _errorCode = ErrorCodes.ErrorLoadingFirmwareToPB;
+                _errorCode = ErrorCodes.ErrorLodingLixFromFile;
                 Disconnect();
                 return;
             }
@@ -414,7 +415,14 @@ namespace Calvoro.PT.ConsoleApp.Services
                     break;
                 case StateAction.EraseDevice:
                     {
-                        Console.WriteLine("Lix file erased from PB");
+                        if (error)
+                        {
+                            _errorCode = ErrorCodes.ErrorErasingPb;
+                        }
+                        else
+                        {
+                            Console.WriteLine("Lix file erased from PB");
+                        }
                         Disconnect();
                     }
                     break;
