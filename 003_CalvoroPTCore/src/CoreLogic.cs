@@ -2171,11 +2171,11 @@ namespace Calvoro.PT.Core
                         {
                             var hwInfo = workspaceMgr_.GetLixSettingsInterface(session.PortName).UploadedOnPb;
                             // The hardware values stored for the image on the box are parsed as
-                            // hex text. If either value fails to parse, both expected values are
+                            // decimal text, as FeLixInstrParser reads them. If either value fails to parse, both expected values are
                             // cleared and the check falls back to the "no Hardware ID in LIX"
                             // question.
-                            expectedHardwareId = uint.Parse(hwInfo.HardwareId, System.Globalization.NumberStyles.HexNumber);
-                            expectedHardwareDataVersion = uint.Parse(hwInfo.HardwareDataVersion, System.Globalization.NumberStyles.HexNumber);
+                            expectedHardwareId = uint.Parse(hwInfo.HardwareId);
+                            expectedHardwareDataVersion = uint.Parse(hwInfo.HardwareDataVersion);
                         }
                         catch
                         {
