@@ -69,15 +69,18 @@ namespace PbBox
 
             File.Delete(box.LatchFile);
             File.Delete(box.Port);
-            File.CreateSymbolicLink(box.Port, slaveName);
             Action<PosixSignalContext> stop = context => { context.Cancel = true; stopping = true; };
             using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
             using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
             using var sighup = PosixSignalRegistration.Create(PosixSignal.SIGHUP, stop);
-            Console.WriteLine($"PbBox {box.Port} -> {slaveName}: firmware {box.FwMajor}.{box.FwMinor}, compatibility {box.Compatibility}, hardware id {box.HardwareId}");
             try
             {
-                box.Run(master, slave, slaveName, () => stopping);
+                // The link appears only once the box watches the tool's opens of the terminal.
+                box.Run(master, slave, slaveName, () => stopping, () =>
+                {
+                    File.CreateSymbolicLink(box.Port, slaveName);
+                    Console.WriteLine($"PbBox {box.Port} -> {slaveName}: firmware {box.FwMajor}.{box.FwMinor}, compatibility {box.Compatibility}, hardware id {box.HardwareId}");
+                });
             }
             finally
             {
@@ -139,7 +142,7 @@ namespace PbBox
             Port = port;
         }
 
-        public void Run(int masterFd, int slaveFd, string slaveName, Func<bool> stopping)
+        public void Run(int masterFd, int slaveFd, string slaveName, Func<bool> stopping, Action ready)
         {
             master = masterFd;
             slave = slaveFd;
@@ -148,6 +151,7 @@ namespace PbBox
             {
                 watch = -1;
             }
+            ready();
             var buffer = new byte[4096];
             while (!stopping())
             {
@@ -181,7 +185,13 @@ namespace PbBox
                 }
                 for (int i = 0; i < count; i++)
                 {
-                    if (buffer[i] == '\n' || buffer[i] == '\r')
+                    if (buffer[i] == '\n' && line.Count == 0)
+                    {
+                        // The tool's connection ping is an empty line; the box answers it with
+                        // one, so the tool's read never waits past its ping timeout.
+                        Send(new byte[] { (byte)'\r', (byte)'\n' });
+                    }
+                    else if (buffer[i] == '\n' || buffer[i] == '\r')
                     {
                         if (line.Count > 0)
                         {

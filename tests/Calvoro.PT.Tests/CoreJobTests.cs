@@ -23,18 +23,20 @@ sealed class CoreRig : IWorkspaceManager, IFelixSettings, IDisposable
     readonly TextWriter oldOut = Console.Out;
     readonly TextReader oldIn = Console.In;
     readonly StringWriter text = new();
+    readonly TextWriter output;
     readonly ConcurrentDictionary<string, TaskCompletionSource<string>> waits = new();
 
     public CoreRig(string version = "3.0", string hwId = "4660", params string[] options)
     {
         Box = new StandIn("PbBox.dll", Dir, [Port, version, "2", hwId, .. options]);
         Directory.SetCurrentDirectory(Dir);
-        Console.SetOut(TextWriter.Synchronized(text));
+        output = TextWriter.Synchronized(text);
+        Console.SetOut(output);
         Answer("");
         Core = new CoreLogic(new ConnectionStatusMock(false), this);
     }
 
-    public string Text { get { lock (text) return text.ToString(); } }
+    public string Text { get { lock (output) return text.ToString(); } }
 
     public void Answer(params string[] lines) => Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
 
@@ -55,7 +57,8 @@ sealed class CoreRig : IWorkspaceManager, IFelixSettings, IDisposable
         await Core.OnUSBDeviceChanged(true, 1, false, _ => { });
         var connected = Expect("connected");
         await Core.ConnectDevice(Port, false);
-        await connected;
+        try { await connected; }
+        catch (TimeoutException) { Assert.Fail("not connected:\n" + Text + Box.Output); }
     }
 
     /// <summary>Selects a package as the GUI does (watching its file) and waits until it is loaded.</summary>
@@ -66,16 +69,31 @@ sealed class CoreRig : IWorkspaceManager, IFelixSettings, IDisposable
         Assert.Equal("False", await loaded);
     }
 
-    /// <summary>Starts an operation and waits for its OnOperationFinished ("error:code"); with check, also for the box read-back after it.</summary>
+    /// <summary>
+    /// Starts an operation and waits for its OnOperationFinished ("error:code"); with check, also for the
+    /// box read-back after it, until the box's log (read apart from the port) shows that last command.
+    /// </summary>
     public async Task<string> Run(Action start, bool check = false)
     {
+        const string lastCommand = "feLix check_commit: result";
+        var checks = Count(Box.Output, lastCommand);
         var op = Expect("op");
         var checkedBox = check ? Expect("check") : Task.FromResult("");
         start();
         var result = await op;
         await checkedBox;
+        Assert.True(!check || BoxSaid(lastCommand, checks + 1), Box.Output);
         return result;
     }
+
+    /// <summary>Whether the box's log holds what at least that many times, within 5 s.</summary>
+    public bool BoxSaid(string what, int times = 1)
+    {
+        for (int i = 0; i < 100 && Count(Box.Output, what) < times; i++) Thread.Sleep(50);
+        return Count(Box.Output, what) >= times;
+    }
+
+    public static int Count(string text, string what) => text.Split(what).Length - 1;
 
     public int GuiVersionMajor => 1;
     public int GuiVersionMinor => 0;
@@ -134,8 +152,6 @@ static class Images
 /// <summary>The core operations the GUI drives (J10-J13), through CoreLogic against a stand-in box.</summary>
 public class CoreJobTests
 {
-    static int Count(string text, string what) => text.Split(what).Length - 1;
-
     [Theory]
     [InlineData(".hex", true)]
     [InlineData(".mot", false)]
@@ -151,7 +167,7 @@ public class CoreJobTests
 
         Assert.Equal("False:0", await rig.Run(() => rig.Core.DownloadFirmware(CoreRig.Port, 12, image), check: true));
 
-        Assert.Equal(3, Count(rig.Box.Output, "feLix download_image"));
+        Assert.Equal(3, CoreRig.Count(rig.Box.Output, "feLix download_image: result 0"));
         var onBox = rig.Workspace.UploadedOnPb!.Entries.Single();
         Assert.Equal("M", onBox.TargetName);
         Assert.Equal(rig.Preserve, onBox.GetPreservationBlocks());
@@ -192,7 +208,7 @@ public class CoreJobTests
 
         rig.Answer("y");
         Assert.Equal("False:0", await rig.Run(() => rig.Core.EraseTargetDevice(CoreRig.Port)));
-        Assert.Contains("Prog erase", rig.Box.Output);
+        Assert.True(rig.BoxSaid("Prog erase: result 0"));
         Assert.Equal("True:0", await rig.Run(() => rig.Core.CompareImage(CoreRig.Port)));
         Assert.Contains("does not match the stored image", rig.Text);
     }
@@ -203,7 +219,7 @@ public class CoreJobTests
         using var rig = new CoreRig("2.9");
         rig.Answer("y");
         await rig.Connect();
-        Assert.Contains("Reset into firmware 3.0", rig.Box.Output);
+        Assert.True(rig.BoxSaid("Reset into firmware 3.0"));
 
         var given = Path.Combine(rig.Dir, "fw.hex");
         var firmware = Enumerable.Repeat((byte)0xFF, 0x110).ToArray();
@@ -212,7 +228,7 @@ public class CoreJobTests
         firmware[0x101] = 1;
         File.WriteAllText(given, Images.Hex(0, firmware));
         Assert.True(await rig.Core.UpdateFirmware(given, CoreRig.Port, false));
-        Assert.Contains("Reset into firmware 3.1", rig.Box.Output);
+        Assert.True(rig.BoxSaid("Reset into firmware 3.1"));
 
         File.WriteAllText(given, Images.Hex(0, firmware).Replace(":100100000301", ":100100000302"));
         Assert.True(await rig.Core.UpdateFirmware(given, CoreRig.Port, false));
