@@ -58,13 +58,11 @@ namespace Calvoro.PT.Core
             using (var stream = assembly.GetManifestResourceStream(assembly.GetName().Name + ".Resources.pt.hex"))
             using (var reader = new StreamReader(stream, Encoding.ASCII))
             {
-                var storage = new RecordsStorage();
-                new HexFileParser().Parse(reader, storage);
+                var parser = new HexFileParser();
                 var image = new List<byte>();
-                ulong lowest = 0, highest = 0;
-                storage.GetBinaryBuffer(image, ref lowest, ref highest, 0xFF);
-                major = image[FirmwareVersionAddress - (int)lowest];
-                minor = image[FirmwareVersionAddress + 1 - (int)lowest];
+                parser.ConvertToBin(reader, image);
+                major = image[FirmwareVersionAddress - (int)parser.LowestAddress];
+                minor = image[FirmwareVersionAddress + 1 - (int)parser.LowestAddress];
             }
         }
     }
