@@ -5,6 +5,9 @@
 // Replies: {"url": ...} for one match, a selector {"SoftwareNumber", "Variations": [{"HwId", "HwIdDesc"}]}
 // when several hardware ids match and no hwId was given, 404 when none matches, 401 for a wrong code.
 // The url (GET /files/<file name> on the same listener) serves the file. Bound to 127.0.0.1 only.
+// It also stands in for the tool's version check function (GET /api/version?code=&vMajor=&vMinor=&fwMajor=&fwMinor=):
+// it answers the url of the newest installer pt_<major>_<minor>_<fwMajor>_<fwMinor>.exe of the folder when
+// that is newer than the version asked about (tool version first, then firmware), an empty body otherwise.
 // Usage: LixCloud <port> <folder> <function code>      function at http://127.0.0.1:<port>/api/download
 using System;
 using System.Collections.Generic;
@@ -31,6 +34,7 @@ namespace LixCloud
     class Program
     {
         const string FunctionPath = "/api/download";
+        const string VersionPath = "/api/version";
         const string FilesPath = "/files/";
 
         static int Main(string[] args)
@@ -86,11 +90,17 @@ namespace LixCloud
                     Console.WriteLine($"{req.Url.PathAndQuery} -> {status} {body}");
                     Reply(resp, status, "application/json", Encoding.UTF8.GetBytes(body));
                 }
+                else if (req.HttpMethod == "GET" && path == VersionPath)
+                {
+                    var (status, body) = AnswerVersion(req.QueryString, folder, code, port);
+                    Console.WriteLine($"{req.Url.PathAndQuery} -> {status} {body}");
+                    Reply(resp, status, "text/plain", Encoding.UTF8.GetBytes(body));
+                }
                 else if (req.HttpMethod == "GET" && path.StartsWith(FilesPath))
                 {
                     string name = Uri.UnescapeDataString(path.Substring(FilesPath.Length));
                     string file = Path.Combine(folder, name);
-                    bool ok = name == Path.GetFileName(name) && name.EndsWith(".lix") && File.Exists(file);
+                    bool ok = name == Path.GetFileName(name) && (name.EndsWith(".lix") || name.EndsWith(".exe")) && File.Exists(file);
                     Console.WriteLine($"{path} -> {(ok ? 200 : 404)}");
                     if (ok)
                         Reply(resp, 200, "application/octet-stream", File.ReadAllBytes(file));
@@ -173,6 +183,41 @@ namespace LixCloud
             var best = list.OrderByDescending(e => e.Major).ThenByDescending(e => e.Minor).ThenByDescending(e => e.Released).First();
             string url = $"http://127.0.0.1:{port}{FilesPath}{Uri.EscapeDataString(Path.GetFileName(best.Path))}";
             return (200, JsonSerializer.Serialize(new Dictionary<string, string> { ["url"] = url }));
+        }
+
+        static (int, string) AnswerVersion(System.Collections.Specialized.NameValueCollection q, string folder, string code, int port)
+        {
+            if (q["code"] != code)
+                return (401, "Unauthorized");
+            long? asked = VersionKey(new[] { q["vMajor"], q["vMinor"], q["fwMajor"], q["fwMinor"] });
+            if (asked == null)
+                return (400, "vMajor, vMinor, fwMajor and fwMinor must be numbers");
+
+            var newest = Directory.GetFiles(folder, "pt_*.exe")
+                .Select(file => (file, key: VersionKey(Path.GetFileNameWithoutExtension(file).Split('_').Skip(1).ToArray())))
+                .Where(installer => installer.key != null)
+                .OrderByDescending(installer => installer.key)
+                .FirstOrDefault();
+            if (newest.file == null || newest.key <= asked)
+                return (200, string.Empty);
+            return (200, $"http://127.0.0.1:{port}{FilesPath}{Uri.EscapeDataString(Path.GetFileName(newest.file))}");
+        }
+
+        /// <summary>
+        /// major, minor, fwMajor, fwMinor (each a byte, as the tool reads them) as one comparable number.
+        /// </summary>
+        static long? VersionKey(string[] parts)
+        {
+            if (parts.Length != 4)
+                return null;
+            long key = 0;
+            foreach (var part in parts)
+            {
+                if (!byte.TryParse(part, out byte value))
+                    return null;
+                key = key * 256 + value;
+            }
+            return key;
         }
 
         static string Error(string message)
