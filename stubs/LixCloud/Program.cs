@@ -181,8 +181,7 @@ namespace LixCloud
             }
 
             var best = list.OrderByDescending(e => e.Major).ThenByDescending(e => e.Minor).ThenByDescending(e => e.Released).First();
-            string url = $"http://127.0.0.1:{port}{FilesPath}{Uri.EscapeDataString(Path.GetFileName(best.Path))}";
-            return (200, JsonSerializer.Serialize(new Dictionary<string, string> { ["url"] = url }));
+            return (200, JsonSerializer.Serialize(new Dictionary<string, string> { ["url"] = FileUrl(port, best.Path) }));
         }
 
         static (int, string) AnswerVersion(System.Collections.Specialized.NameValueCollection q, string folder, string code, int port)
@@ -200,7 +199,15 @@ namespace LixCloud
                 .FirstOrDefault();
             if (newest.file == null || newest.key <= asked)
                 return (200, string.Empty);
-            return (200, $"http://127.0.0.1:{port}{FilesPath}{Uri.EscapeDataString(Path.GetFileName(newest.file))}");
+            return (200, FileUrl(port, newest.file));
+        }
+
+        /// <summary>
+        /// The url under which the files path of this listener serves the file.
+        /// </summary>
+        static string FileUrl(int port, string file)
+        {
+            return $"http://127.0.0.1:{port}{FilesPath}{Uri.EscapeDataString(Path.GetFileName(file))}";
         }
 
         /// <summary>
