@@ -88,6 +88,7 @@ namespace PTGUI.Services
                 string msg = ex.Message;
                 // The server's status code is kept; 500 is used when no HTTP response is attached.
                 HttpStatusCode statusCode = (ex.Response as HttpWebResponse)?.StatusCode ?? HttpStatusCode.InternalServerError;
+                ex.Response?.Dispose();
                 result = new LixCloudErrorResponce(msg, statusCode);
             }
 

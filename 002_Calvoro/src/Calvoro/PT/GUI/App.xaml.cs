@@ -54,9 +54,9 @@ namespace Calvoro.PT.GUI
                 {
                     cloud = true;
                 }
-                else if (arg == @"/lix" || arg.Contains("-lix:"))
+                else if (arg.Contains("/lix:") || arg.Contains("-lix:"))
                 {
-                    lixToOpen = arg.Replace("-lix:", string.Empty);
+                    lixToOpen = arg.Replace("-lix:", string.Empty).Replace("/lix:", string.Empty);
                 }
                 else if (arg.Contains("/port:") || arg.Contains("-port:"))
                 {

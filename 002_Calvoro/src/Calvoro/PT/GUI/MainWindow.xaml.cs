@@ -363,9 +363,9 @@ namespace Calvoro.PT.GUI
         {
             coreLogic_.OnInputFileSelected();
 
-            // A lower-cased path containing ".lix" anywhere is routed as a lix file. Everything
-            // else, including .mot, goes to the hex handler.
-            if (args.FileName.ToLower().Contains(".lix"))
+            // A lower-cased path ending in ".lix" is routed as a lix file. Everything else,
+            // including .mot, goes to the hex handler.
+            if (args.FileName.ToLower().EndsWith(".lix"))
             {
                 coreLogic_.OnLixFileSelected(args.Port, args.FileName, args.IsFromExpertTab, args.IsFromCloudTab);
             }
@@ -614,8 +614,8 @@ namespace Calvoro.PT.GUI
         private async void CheckForUpdatesMenuItem_Click(object setnder, RoutedEventArgs e)
         {
             bool? updateNeeded = await NeedsAnUpdate();
-            // null means no newer version or the dialog failed. false means the user declined,
-            // which shows no message.
+            // null means no newer version. false means the user declined or the dialog failed,
+            // which already showed its error; neither shows a message here.
             if(updateNeeded == null)
             {
                 MessageBox.Show("You have the latest available version", "Version check result");
@@ -652,8 +652,8 @@ namespace Calvoro.PT.GUI
         }
 
         /// <summary>
-        /// Returns null when CheckVersionAsync yields null or empty, or when showing the dialog
-        /// throws. Otherwise it returns the dialog's result.
+        /// Returns null when CheckVersionAsync yields null or empty, and false after the error box
+        /// when showing the dialog throws. Otherwise it returns the dialog's result.
         /// </summary>
         private async Task<bool?> NeedsAnUpdate()
         {
@@ -689,6 +689,7 @@ namespace Calvoro.PT.GUI
                     }
                     log.Error(message);
                     MessageBox.Show(message, "Error while checking for new version...");
+                    result = false;
                 }
             }
 

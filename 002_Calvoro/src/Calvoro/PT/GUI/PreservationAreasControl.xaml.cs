@@ -87,7 +87,13 @@ public partial class PreservationAreasControl : UserControl
     private static void OnPreservationEditEnabledChangedCallback(System.Windows.DependencyObject obj, System.Windows.DependencyPropertyChangedEventArgs e)
     {
         bool value = (bool)e.NewValue;
-        (obj as PreservationAreasControl).UpdatePreservationValidationRules();
+        var preservationControl = obj as PreservationAreasControl;
+        preservationControl.UpdatePreservationValidationRules();
+
+        // Allowing editing shows the list and label as well, as preservation being on does.
+        Visibility visibility = preservationControl.PreservationEnabled || preservationControl.PreservationEditEnabled ? Visibility.Visible : Visibility.Hidden;
+        preservationControl.preservationInfo.Visibility = visibility;
+        preservationControl.preservationLabel.Visibility = visibility;
     }
 
     /// <summary>

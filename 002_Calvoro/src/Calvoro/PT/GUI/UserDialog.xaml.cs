@@ -39,7 +39,8 @@ namespace Calvoro.PT.GUI
         /// </summary>
         private bool? result_;
         /// <summary>
-        /// Recreated by each Init* call and completed by that dialog's buttons.
+        /// Recreated by each Init* call and completed by that dialog's buttons, or by the next
+        /// Init* call.
         /// </summary>
         private TaskCompletionSource<bool> _buttonClickTcs;
 
@@ -123,9 +124,13 @@ namespace Calvoro.PT.GUI
 
         private void InitYesNoDialog(DialogType dialogType)
         {
+            // A question still waiting is answered as cancelled, and its buttons go, before the
+            // new message replaces it.
+            _buttonClickTcs?.TrySetResult(true);
             _buttonClickTcs = new TaskCompletionSource<bool>();
             DoAction(() =>
             {
+                buttonStack.Children.Clear();
                 InitImage(dialogType);
 
                 Button okButton = new Button
@@ -171,9 +176,13 @@ namespace Calvoro.PT.GUI
 
         private void InitOkDialog(DialogType dialogType)
         {
+            // A question still waiting is answered as cancelled, and its buttons go, before the
+            // new message replaces it.
+            _buttonClickTcs?.TrySetResult(true);
             _buttonClickTcs = new TaskCompletionSource<bool>();
             DoAction(() =>
             {
+                buttonStack.Children.Clear();
                 InitImage(dialogType);
 
                 Button okButton = new Button

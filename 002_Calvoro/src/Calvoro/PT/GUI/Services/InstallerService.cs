@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,6 +20,8 @@ namespace Calvoro.PT.GUI.Services
 
         private static readonly string InstallerName = "downloaded_update.exe";
         public static string InstallerPath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Calvoro\PT", InstallerName);
+        // SHA-256 of the installer as this process downloaded it; null until a download completes.
+        private static byte[] downloadedInstallerHash;
 
         private static readonly string VersionUrlApiAddress = PTGUI.Services.EncryptingService.DecryptString(AppConfigHelper.GetValueSetting("PtVersionCheckFunctionUrlWithCode"));
 
@@ -94,11 +97,13 @@ namespace Calvoro.PT.GUI.Services
                 response.EnsureSuccessStatusCode();
 
                 var totalBytes = response.Content.Headers.ContentLength ?? 0;
+                downloadedInstallerHash = null;
 
                 Directory.CreateDirectory(Path.GetDirectoryName(InstallerPath));
 
                 using (var fileStream = new FileStream(InstallerPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 using (var httpStream = await response.Content.ReadAsStreamAsync())
+                using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                 {
                     var buffer = new byte[8192];
                     var totalReadBytes = 0L;
@@ -107,6 +112,7 @@ namespace Calvoro.PT.GUI.Services
                     while ((bytesRead = await httpStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                     {
                         await fileStream.WriteAsync(buffer, 0, bytesRead);
+                        hash.AppendData(buffer, 0, bytesRead);
                         totalReadBytes += bytesRead;
 
                         if (totalBytes > 0 && progressReporter != null)
@@ -115,6 +121,7 @@ namespace Calvoro.PT.GUI.Services
                             progressReporter.Report(progressPercentage);
                         }
                     }
+                    downloadedInstallerHash = hash.GetHashAndReset();
                 }
             }
         }
@@ -131,6 +138,16 @@ namespace Calvoro.PT.GUI.Services
             {
                 var startTask = Task.Run(() =>
                 {
+                    // The file is held open against writes while it is checked against the hash
+                    // taken as it was downloaded, and while it starts, so that an installer
+                    // replaced in the shared folder is not run.
+                    using var installer = new FileStream(InstallerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    if (downloadedInstallerHash == null || !CryptographicOperations.FixedTimeEquals(SHA256.HashData(installer), downloadedInstallerHash))
+                    {
+                        log.Error("The installer is not the one that was downloaded (installer not started).");
+                        return false;
+                    }
+
                     var psi = new ProcessStartInfo
                     {
                         FileName = InstallerPath,
@@ -151,7 +168,8 @@ namespace Calvoro.PT.GUI.Services
                     return true;
                 }, cts.Token);
 
-                return await startTask;
+                // The token cannot stop Process.Start once it runs, so the wait itself is bounded.
+                return await startTask.WaitAsync(cts.Token);
             }
             catch (OperationCanceledException)
             {

@@ -65,7 +65,6 @@ namespace Calvoro.PT.GUI.Services
         static OneConnectAuthorizationService()
         {
             UpdateSettings();
-            _tokenCache = new TokenCacheHelper(_application.UserTokenCache);
         }
         
         /// <summary>
@@ -79,6 +78,8 @@ namespace Calvoro.PT.GUI.Services
                        .WithB2CAuthority(_settings.AuthoritySignUpSignIn)
                        .WithRedirectUri(_settings.RedirectUri)
                        .Build();
+            // Each new application keeps its tokens in the same file cache.
+            _tokenCache = new TokenCacheHelper(_application.UserTokenCache);
         }
 
         /// <summary>
