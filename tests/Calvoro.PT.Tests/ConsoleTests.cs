@@ -49,6 +49,13 @@ public class ConsoleTests : IDisposable
         Assert.True(code == 0, output);
         Assert.Contains("feLix commit", box.Output);
         Assert.DoesNotContain("Prog flash", box.Output);
+
+        // With -erase as well, the package just written stays on the box.
+        var other = Repo.MakeLix(dir, "other.lix", "--hwid", "4660", "--hwdataversion", "1", "--desc", "other");
+        (code, output) = Repo.Console(dir, "-lix:" + other, "-noprog", "-erase");
+        Assert.True(code == 0, output);
+        Assert.Contains("Lix file uploaded to PB", output);
+        Assert.DoesNotContain("erased", output);
     }
 
     [Fact]
@@ -76,6 +83,10 @@ public class ConsoleTests : IDisposable
         Assert.Equal(0, Repo.Console(dir, "-lix:" + lix, "-port:com8").Code);
         Assert.Contains("Prog flash", box8.Output);
         Assert.DoesNotContain("Prog flash", box7.Output);
+
+        // A port that is there but cannot be opened ends the run instead of leaving it waiting.
+        File.CreateSymbolicLink(Path.Combine(dir, "COM9"), "/dev/null");
+        Assert.Equal(111, Repo.Console(dir, "-lix:" + lix, "-port:COM9").Code);
     }
 
     [Fact]

@@ -183,7 +183,9 @@ namespace Calvoro.PT.ConsoleApp.Services
             }
             catch (Exception error)
             {
+                // The timer is gone by now, so the run ends here, e.g. when the port cannot be opened.
                 Console.WriteLine(error.Message);
+                _onExit(Convert.ToInt32(ErrorCodes.UnknownError));
             }
         }
 
@@ -465,9 +467,9 @@ namespace Calvoro.PT.ConsoleApp.Services
                 if (!_workspaceMock.IsSameLoaded)
                 {
                     Console.WriteLine("Start uploading to PB: " + _lixFile);
-                    _currentState = StateAction.ProgramDevice;
-                    // With noProg the package is uploaded without programming; the ProgramDevice
-                    // state then ends the run after upload.
+                    // With noProg the package is uploaded without programming; the LoadToPB state
+                    // then ends the run after upload, without erasing it.
+                    _currentState = _noProg ? StateAction.LoadToPB : StateAction.ProgramDevice;
                     if (_noProg)
                     {
                         _coreLogic.DownloadLixFile(_portName, _lixFile, false);
@@ -541,8 +543,11 @@ namespace Calvoro.PT.ConsoleApp.Services
             {
                 hwId = HandlePlatformSelection(selector);
 
-                linkRaw = await GetBlobFileLink(authToken, cloudKey, vMaj, vMin,
-                    isLatestReleased, hwId);
+                if (hwId.HasValue)
+                {
+                    linkRaw = await GetBlobFileLink(authToken, cloudKey, vMaj, vMin,
+                        isLatestReleased, hwId);
+                }
             }
             else if (responce is PTGUI.Services.LixCloudErrorResponce err)
             {
@@ -561,8 +566,8 @@ namespace Calvoro.PT.ConsoleApp.Services
         }
 
         /// <summary>
-        /// Loops until the input parses to an int matching one listed HwId, so it never returns
-        /// null.
+        /// Loops until the input parses to an int matching one listed HwId; null when the input
+        /// ends first.
         /// </summary>
         private int? HandlePlatformSelection(PTGUI.Services.SelectorResponce selector)
         {
@@ -578,6 +583,10 @@ namespace Calvoro.PT.ConsoleApp.Services
             {
                 Console.Write("Select platform you want to use: ");
                 var input = Console.ReadLine();
+                if (input == null)
+                {
+                    break;
+                }
                 if (int.TryParse(input, out int selection) && selector.Variations.Any(t => t.HwId == selection))
                 {
                     hwid = selection;
