@@ -27,6 +27,7 @@ namespace Calvoro.PT.Core
         private IWorkspaceManager workspaceMgr_;
         private FileSystemWatcher fileWatcher;
         private Dictionary<string, LixFile> m_selectedLixFileDict = new Dictionary<string, LixFile>();
+        private Dictionary<string, uint> m_ibCompatibilityDict = new Dictionary<string, uint>();
         private bool fastCommunication_ = false;
         private bool isInputFileSelected = false;
         private bool isInputFileDownloaded = false;
@@ -286,8 +287,9 @@ namespace Calvoro.PT.Core
             session.StartPortCommunication(false);
             ib30.GetVersion(out var ib_compatibility, out target, out major, out minor, out ib_version_major, out ib_version_minor, out lix_version_major, out lix_version_minor);
             // This static value is shared by every session, so it holds the compatibility level of
-            // the box queried most recently.
+            // the box queried most recently. Each port's own level is kept apart as well.
             IbCompatibility = ib_compatibility;
+            m_ibCompatibilityDict[session.PortName] = ib_compatibility;
             // A target value other than 100 is rejected as firmware of the wrong kind, even when
             // the version numbers match.
             if (target != 100)
@@ -361,8 +363,8 @@ namespace Calvoro.PT.Core
 
             if (isFromCloud == false)
             {
-                // A new watcher replaces the current field without disposing it. The old watcher
-                // keeps raising events.
+                // A new watcher replaces the current one, which is disposed first.
+                DisposeFileWatcher();
                 fileWatcher = new FileSystemWatcher();
 
                 fileWatcher.Path = Path.GetDirectoryName(lixFileName);
@@ -520,10 +522,11 @@ namespace Calvoro.PT.Core
                     workspaceMgr_.GetWorkspace(session.PortName).Status("Failed to load .lix file");
                     workspaceMgr_.GetWorkspace(session.PortName).ClearFileSelection();
                     workspaceMgr_.LixFileLoaded(isError: true);
+                    return;
                 }
             }
-            // Finishing always sets the status to Idle and reports success, even after a failed
-            // load.
+            // Finishing sets the status to Idle and reports success, also after a failed silent
+            // reload, which keeps the package loaded before.
             OnLixFileSelectedFinished(session, silent, isFromExpert);
         }
 
@@ -582,6 +585,7 @@ namespace Calvoro.PT.Core
             {
                 log.Error(ex.Message);
                 workspaceMgr_.CheckFinished(isError: true);
+                return;
             }
             catch (Exception ex)
             {
@@ -591,6 +595,7 @@ namespace Calvoro.PT.Core
 
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Failed to load PB image information");
                 workspaceMgr_.CheckFinished(isError: true);
+                return;
             }
             finally
             {
@@ -611,15 +616,17 @@ namespace Calvoro.PT.Core
             {
                 log.Error(ex.Message);
                 workspaceMgr_.CheckFinished(isError: true);
+                return;
             }
             catch (Exception ex)
             {
                 log.Error(ex.Message);
-                workspaceMgr_.GetUserInteractionInterface(session.PortName)
+                workspaceMgr_.GetUserInteractionInterface(portName)
                     .Warn("Failed to read existing committed image from PB. Please, write the image to PB\n before programming the target device");
 
-                workspaceMgr_.GetWorkspace(session.PortName).Status("Failed to load PB image information");
+                workspaceMgr_.GetWorkspace(portName).Status("Failed to load PB image information");
                 workspaceMgr_.CheckFinished(isError: true);
+                return;
             }
             finally
             {
@@ -757,12 +764,12 @@ namespace Calvoro.PT.Core
 
             var targetEntries = isFromExpert ? workspaceMgr_.GetLixSettingsInterface(portName).ExpertTargetEntries : workspaceMgr_.GetLixSettingsInterface(portName).TargetEntries;
             var lixEntry = lixFile.Targets.FirstOrDefault();
-            // Only the first target's Ib30Comp is checked against the compatibility level the box
-            // reported in its last GetVersion. A package whose value is higher than the box's
-            // level is refused before anything is erased. A missing value skips the check.
-            if (lixEntry?.Ib30Comp is uint ibCompatibility && ibCompatibility > IbCompatibility)
+            // Only the first target's Ib30Comp is checked against the compatibility level this
+            // port's box reported in its last GetVersion. A package whose value is higher than the
+            // box's level is refused before anything is erased. A missing value skips the check.
+            if (lixEntry?.Ib30Comp is uint ibCompatibility && ibCompatibility > m_ibCompatibilityDict.GetValueOrDefault(portName))
             {
-                throw new LixFileVersionException(lixEntry.Ib30Comp.Value, IbCompatibility);
+                throw new LixFileVersionException(lixEntry.Ib30Comp.Value, m_ibCompatibilityDict.GetValueOrDefault(portName));
             }
             foreach (var setEntry in targetEntries)
             {
@@ -783,9 +790,8 @@ namespace Calvoro.PT.Core
                 entry.DevDescription = targetEntry.DeviceInfo;
 
                 var preservationAreas = targetEntry.GetPreservationBlocks().ToList();
-                // This check rejects only entries where both the address and the length are null.
-                // An entry with just one of them null passes this check.
-                if (preservationAreas.Where(preservArea => preservArea.Key == null && preservArea.Value == null).Count() > 0)
+                // This check rejects entries where the address or the length is null or empty.
+                if (preservationAreas.Where(preservArea => string.IsNullOrEmpty(preservArea.Key) || string.IsNullOrEmpty(preservArea.Value)).Count() > 0)
                 {
                     workspaceMgr_.GetUserInteractionInterface(portName).Error("Please, set valid hex numbers for address and length of preservation areas");
                     return false;
@@ -886,6 +892,7 @@ namespace Calvoro.PT.Core
                     catch (Exception ex)
                     {
                         log.Error(ex.Message);
+                        throw;
                     }
                 }
             }
@@ -914,6 +921,7 @@ namespace Calvoro.PT.Core
                         catch (Exception ex)
                         {
                             log.Error(ex.Message);
+                            throw;
                         }
                     }
                 }
@@ -946,7 +954,7 @@ namespace Calvoro.PT.Core
 
             try
             {
-                await Task.Run(() => DownloadLixFileAndProgramImpl(session, fileName, isFromExpert, out errorCode));
+                await Task.Run(() => result = DownloadLixFileAndProgramImpl(session, fileName, isFromExpert, out errorCode));
             }
             catch (FileNotFoundException ex)
             {
@@ -955,6 +963,7 @@ namespace Calvoro.PT.Core
             }
             catch (LixFileVersionException ex)
             {
+                result = false;
                 log.Error(ex.Message);
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Compatibility check failed");
                 workspaceMgr_.GetUserInteractionInterface(session.PortName).Error(ex.Message);
@@ -990,7 +999,7 @@ namespace Calvoro.PT.Core
             OnWorkspaceStarted(session.PortName);
         }
 
-        private void DownloadLixFileAndProgramImpl(DeviceSession session, string fileToDownload, bool isFromExpertTab, out uint errorCode)
+        private bool DownloadLixFileAndProgramImpl(DeviceSession session, string fileToDownload, bool isFromExpertTab, out uint errorCode)
         {
             errorCode = 0u;
             // This blocks on the async check from a thread-pool thread. The Ask calls inside must
@@ -998,7 +1007,10 @@ namespace Calvoro.PT.Core
             if (HandleHardwareId(session, isExpert: false, operation: "programming").Result)
             {
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Downloading the image to Programming Box");
-                DownloadLixFileImpl(session, fileToDownload, isFromExpertTab);
+                if (!DownloadLixFileImpl(session, fileToDownload, isFromExpertTab))
+                {
+                    return false;
+                }
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Programming target device");
 
                 try
@@ -1014,12 +1026,14 @@ namespace Calvoro.PT.Core
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
             else
             {
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Programming attempt canceled");
             }
+            return true;
         }
 
         public void DownloadFirmware(string portName, int deviceType, string fileName)
@@ -1102,7 +1116,7 @@ namespace Calvoro.PT.Core
             // Validation runs before this null check. An entry with a null address or length, in a
             // list of two or more, throws from ulong.Parse before this friendlier message can be
             // shown.
-            if (preservationAreas?.Where(area => area.Key == null || area.Value == null).Count() > 0)
+            if (preservationAreas?.Where(area => string.IsNullOrEmpty(area.Key) || string.IsNullOrEmpty(area.Value)).Count() > 0)
             {
                 workspaceMgr_.GetUserInteractionInterface(session.PortName).Error("Please, specify valid preservation area address and length fields");
                 return false;
@@ -1330,12 +1344,14 @@ namespace Calvoro.PT.Core
             }
             catch (TransportException ex)
             {
+                result = false;
                 log.Error(ex.Message);
                 workspaceMgr_.GetUserInteractionInterface(session.PortName).Error(ex.Message);
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Erasing failed");
             }
             catch (Exception ex)
             {
+                result = false;
                 log.Error(ex.Message);
                 workspaceMgr_.GetUserInteractionInterface(session.PortName).Error("Failed to erase PB saved image. Please, contact CALVORO for help.");
                 workspaceMgr_.GetWorkspace(session.PortName).Status("Erasing failed");
@@ -1659,6 +1675,7 @@ namespace Calvoro.PT.Core
             }
             catch (TransportError ex)
             {
+                result = false;
                 errorCode = ex.ErrorCode;
                 Console.WriteLine(ex.Message);
                 workspaceMgr_.GetUserInteractionInterface(session.PortName).Error(ex.Message);

@@ -53,7 +53,7 @@ namespace Calvoro.PT.Core
         /// </summary>
         void StopMonitoring(bool disposing)
         {
-            if (m_deviceChangedMonitorThread != null)
+            if (m_deviceChangedMonitorThread != null && m_deviceChangedMonitorThread.IsAlive)
             {
                 m_stopMonitorThread = true;
                 m_deviceChangedMonitorThread.Join();

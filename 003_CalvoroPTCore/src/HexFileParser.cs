@@ -74,7 +74,7 @@ namespace Calvoro.PT.Core
             {
                 var line = stream.ReadLine();
 
-                if (line[0] != ':')
+                if (!line.StartsWith(':'))
                 {
                     throw new Exception("hex file error: every line should start with ':' symbol!");
                 }

@@ -277,16 +277,16 @@ namespace Calvoro.PT.Core
                     sectorStart -= total;
                 }
 
-                DownloadSector(data, i, sectorStart, total, offset, length, detectedDevice, sector);
+                DownloadSector(data, i, sectorStart, total, offset, length, detectedDevice, sector + 1);
             }
         }
 
         void DownloadSector(List<byte> data, ulong sector, ulong sectorStart, ulong sectorLength, ulong offset, ulong length, int detectedDevice, ulong totalSectors)
         {
-            // Clips the last sector to the image end, measured from address 0.
-            if (sectorLength > length - sectorStart)
+            // Clips the last sector to the image end, offset plus length.
+            if (sectorLength > offset + length - sectorStart)
             {
-                sectorLength = length - sectorStart;
+                sectorLength = offset + length - sectorStart;
             }
 
             GetSectorProgressBorders(sector, totalSectors, out var progressStart, out var progressEnd, out var progressDelta);
@@ -376,6 +376,8 @@ namespace Calvoro.PT.Core
                 {
                     ResendLastBlock(blockCRC);
                 }
+
+                lastSentBlock.Reset();
             }
 
             // The padded length becomes the copy size, which RoundCopyLength then rounds up.
@@ -464,6 +466,11 @@ namespace Calvoro.PT.Core
             foreach (var block in blocks)
             {
                 serialPort_.Write(block);
+                // With echo on, each replayed line comes back as well.
+                if (echoEnabled_)
+                {
+                    serialPort_.Read(10000);
+                }
             }
 
             SendCommandAndConfirm(expectedCrc.ToString(), "OK", "Write block CRC");

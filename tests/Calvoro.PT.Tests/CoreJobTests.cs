@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using Calvoro.PT.ConsoleApp.Services;
 using Calvoro.PT.Core;
+using Calvoro.PT.Transport;
 
 namespace Calvoro.PT.Tests;
 
@@ -49,6 +50,7 @@ sealed class CoreRig : IWorkspaceManager, IFelixSettings, IDisposable
 
     void Signal(string kind, string detail)
     {
+        output.WriteLine($"{kind}: {detail}");
         if (waits.TryRemove(kind, out var tcs)) tcs.TrySetResult(detail);
     }
 
@@ -213,6 +215,38 @@ public class CoreJobTests
         Assert.Contains("does not match the stored image", rig.Text);
     }
 
+    [Theory]
+    [InlineData("", "Please, set valid hex numbers for address and length of preservation areas")]
+    [InlineData("10G", "Wrong command attribute")]
+    public async Task J11_DownloadAndProgramStopsOnABadPreservationArea(string length, string message)
+    {
+        using var rig = new CoreRig();
+        await rig.Connect();
+        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--hwid", "4660", "--hwdataversion", "1");
+        await rig.Select(lix);
+        Assert.Equal("False:0", await rig.Run(() => rig.Core.DownloadLixFileAndProgram(CoreRig.Port, lix, false), check: true));
+
+        rig.Workspace.TargetEntries.Single().AddPreservationBlock("1F00", length);
+        Assert.Equal("True:0", await rig.Run(() => rig.Core.DownloadLixFileAndProgram(CoreRig.Port, lix, false), check: true));
+        Assert.True(rig.Text.Contains(message), rig.Text);
+        Assert.Equal(1, CoreRig.Count(rig.Box.Output, "Prog flash: result 0"));
+    }
+
+    [Fact]
+    public async Task J11_FailedProgrammingAndErasingAreReported()
+    {
+        using var rig = new CoreRig("3.0", "4660", "--fail", "Prog.flash=215", "--fail", "Prog.erase=215");
+        await rig.Connect();
+        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--hwid", "4660", "--hwdataversion", "1");
+        await rig.Select(lix);
+        Assert.Equal("False:0", await rig.Run(() => rig.Core.DownloadLixFile(CoreRig.Port, lix, false), check: true));
+
+        Assert.Equal("True:215", await rig.Run(() => rig.Core.ProgramDevice(CoreRig.Port, true)));
+        rig.Answer("y");
+        Assert.Equal("True:0", await rig.Run(() => rig.Core.EraseTargetDevice(CoreRig.Port)));
+        Assert.Contains("Erasing failed", rig.Text);
+    }
+
     [Fact]
     public async Task J12_UpdateFirmwareThroughTheBootloader()
     {
@@ -233,6 +267,29 @@ public class CoreJobTests
         File.WriteAllText(given, Images.Hex(0, firmware).Replace(":100100000301", ":100100000302"));
         Assert.True(await rig.Core.UpdateFirmware(given, CoreRig.Port, false));
         Assert.Contains("Failed to reprogram PB with error: Failed to convert hex file to bin", rig.Text);
+    }
+
+    [Fact]
+    public void J12_ProgramWithAnOffsetWritesTheImage()
+    {
+        using var rig = new CoreRig();
+        var sessions = new SessionManager();
+        sessions.DetectDevices(true, 1, _ => { });
+        var session = sessions.GetSession(CoreRig.Port);
+        session.ConnectPort();
+        session.SetProgrammingMode(true);
+        session.SetCompatibleSpeed();
+        session.StartPortCommunication(true);
+        var firmware = Enumerable.Repeat((byte)0xFF, 0x1100).ToList();
+        firmware[0x100] = 3;
+        firmware[0x101] = 1;
+        var programmer = new IBProgrammer(session.SerialPort);
+        programmer.OnProgrammingProgress += _ => { };
+
+        programmer.Program(firmware, 0x1000, 0x100);
+        session.SetProgrammingMode(false);
+        session.DisconnectPort();
+        Assert.True(rig.BoxSaid("Reset into firmware 3.1"), rig.Box.Output);
     }
 
     [Fact]

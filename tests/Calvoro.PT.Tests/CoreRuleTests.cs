@@ -20,13 +20,59 @@ public class CoreRuleTests
     }
 
     [Fact]
-    public async Task PackageNeedingHigherBoxCompatibilityIsNotWritten()
+    public async Task CorruptPackageSelectionStaysFailed()
     {
         using var rig = new CoreRig();
         await rig.Connect();
-        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--ib30comp", "3");
+        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--bad-crc");
+        var loaded = rig.Expect("lix");
+        rig.Core.OnLixFileSelected(CoreRig.Port, lix, false, false);
+        Assert.Equal("True", await loaded);
+        await Task.Delay(500);
+        Assert.DoesNotContain("lix: False", rig.Text);
+        Assert.DoesNotContain("Idle", rig.Text);
+    }
+
+    [Fact]
+    public async Task FailedBoxReadIsReportedOnce()
+    {
+        using var rig = new CoreRig("3.0", "4660", "--fail", "check_commit=215");
+        await rig.Connect();
+        rig.Core.OnWorkspaceStartedConsole(CoreRig.Port);
+        rig.Core.OnWorkspaceStartedConsole("COM9");
+        Assert.Equal(2, CoreRig.Count(rig.Text, "check: True"));
+        Assert.DoesNotContain("check: False", rig.Text);
+        Assert.Contains("Failed to load PB image information", rig.Text);
+    }
+
+    [Fact]
+    public void DeviceMonitorStopsBeforeItStarted() => DeviceChangedMonitor.Instance.Stop();
+
+    [Theory]
+    [InlineData("M")]
+    [InlineData("H")]
+    public async Task MissingExternalFlashImageStopsTheDownload(string type)
+    {
+        using var rig = new CoreRig();
+        await rig.Connect();
+        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--hwtype", type);
         await rig.Select(lix);
+        rig.Workspace.TargetEntries.Single().UpdateExternalFileInfo(["ext.hex"]);
         Assert.Equal("True:0", await rig.Run(() => rig.Core.DownloadLixFile(CoreRig.Port, lix, false), check: true));
+        Assert.Contains("File \"ext.hex\" does not exist", rig.Text);
+        Assert.DoesNotContain("feLix commit", rig.Box.Output);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task PackageNeedingHigherBoxCompatibilityIsNotWritten(bool program)
+    {
+        using var rig = new CoreRig();
+        await rig.Connect();
+        var lix = Repo.MakeLix(rig.Dir, "app.lix", "--ib30comp", "3", "--hwid", "4660", "--hwdataversion", "1");
+        await rig.Select(lix);
+        Assert.Equal("True:0", await rig.Run(() => (program ? rig.Core.DownloadLixFileAndProgram : (Action<string, string, bool>)rig.Core.DownloadLixFile)(CoreRig.Port, lix, false), check: true));
         Assert.Contains("needs PB compatibility level 3, but the connected PB supports level 2", rig.Text);
         Assert.DoesNotContain("feLix erase", rig.Box.Output);
     }
