@@ -191,6 +191,11 @@ namespace Calvoro.PT.Transport
             do
             {
                 response = serialPort_.Read((int)timeout);
+                // Read gives null when no line comes within the timeout.
+                if (response == null)
+                {
+                    throw new TransportException("No response from PB. Please, try reconnecting the device");
+                }
 
                 // Debug lines are filtered before the CRC check here, the reverse of the order in
                 // GetMessage.

@@ -20,14 +20,12 @@ public class TransportTests
         Assert.False(crc.VerifyCRC(ref tampered));
     }
 
-    [Theory]
-    [InlineData("Prog.erase=202", 202)]
-    [InlineData("version=7", 7)]
-    public void BoxAnswersBecomeErrorsWithTheirCode(string failure, int code)
+    /// <summary>Connects to a stand-in box started with options and hands over the session.</summary>
+    static void WithBox(Action<DeviceSession> use, params string[] options)
     {
         var dir = Repo.TempDir();
         var oldDir = Directory.GetCurrentDirectory();
-        using var box = StandIn.Box(dir, "COM7", "4660", "--fail", failure);
+        using var box = StandIn.Box(dir, "COM7", "4660", options);
         Directory.SetCurrentDirectory(dir);
         var session = new SessionManager();
         try
@@ -37,19 +35,7 @@ public class TransportTests
             device.ConnectPort();
             device.SetCompatibleSpeed();
             device.StartPortCommunication(false);
-            var ib30 = device.Transport.GetIB30Commands();
-            if (failure.StartsWith("Prog"))
-            {
-                var error = Assert.Throws<TransportError>(() => device.Transport.GetProgCommands().Erase());
-                Assert.Equal((uint)code, error.ErrorCode);
-                Assert.StartsWith($"Error {code}:", error.Message);
-            }
-            else
-            {
-                var nack = Assert.Throws<NackResponseException>(() => ib30.GetVersion(out _, out _, out _, out _, out _, out _, out _, out _));
-                Assert.Equal(code, nack.NackResponseType);
-                Assert.Contains("IB30 is busy", nack.Message);
-            }
+            use(device);
             device.DisconnectPort();
         }
         finally
@@ -58,4 +44,31 @@ public class TransportTests
         }
         Directory.Delete(dir, true);
     }
+
+    [Theory]
+    [InlineData("Prog.erase=202", 202)]
+    [InlineData("version=7", 7)]
+    public void BoxAnswersBecomeErrorsWithTheirCode(string failure, int code) => WithBox(device =>
+    {
+        var ib30 = device.Transport.GetIB30Commands();
+        if (failure.StartsWith("Prog"))
+        {
+            var error = Assert.Throws<TransportError>(() => device.Transport.GetProgCommands().Erase());
+            Assert.Equal((uint)code, error.ErrorCode);
+            Assert.StartsWith($"Error {code}:", error.Message);
+        }
+        else
+        {
+            var nack = Assert.Throws<NackResponseException>(() => ib30.GetVersion(out _, out _, out _, out _, out _, out _, out _, out _));
+            Assert.Equal(code, nack.NackResponseType);
+            Assert.Contains("IB30 is busy", nack.Message);
+        }
+    }, "--fail", failure);
+
+    [Fact]
+    public void FlashReadWithoutItsNextChunkIsATransportError() => WithBox(device =>
+    {
+        // The box announces more chunks (224) and then stays silent.
+        Assert.Throws<TransportException>(() => device.Transport.GetProgCommands().UploadFlash(0, 16));
+    }, "--fail", "Prog.upload_flash=224");
 }
