@@ -78,6 +78,8 @@ namespace Calvoro.PT.Transport
                 log.Info("There is existing result!");
 
             currentOperationResult = null;
+            // Drops the signal of a reply that came after the previous operation gave up on it.
+            currentOperationFinishedEvent.Reset();
             // Frees the slot before OperationFunc runs, so a reply that arrives during the call
             // can already be stored.
             currentResultConsumedEvent.Set();

@@ -71,4 +71,21 @@ public class TransportTests
         // The box announces more chunks (224) and then stays silent.
         Assert.Throws<TransportException>(() => device.Transport.GetProgCommands().UploadFlash(0, 16));
     }, "--fail", "Prog.upload_flash=224");
+
+    [Fact]
+    public void ReplyAfterTimeoutIsNotTakenForTheNextOperation()
+    {
+        TaskPool<string, string>? pool = null;
+        pool = new TaskPool<string, string>(message =>
+        {
+            if (message != "first") Task.Run(() => { Thread.Sleep(200); pool!.FetchResult(message + " done", 5000); });
+        });
+        pool.StartOperation("first");
+        Assert.Throws<TaskPoolNoResponseException>(() => pool.GetResult(100));
+        pool.FinishOperation();
+        pool.FetchResult("first done", 1000);
+        pool.StartOperation("second");
+        Assert.Equal("second done", pool.GetResult(5000));
+        pool.FinishOperation();
+    }
 }
