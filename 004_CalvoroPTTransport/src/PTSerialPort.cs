@@ -152,8 +152,11 @@ namespace Calvoro.PT.Transport
 
         private void DiscardDataQueue()
         {
-            dataQueue.Clear();
-            dataReceivedEvent.Reset();
+            lock (dataQueue)
+            {
+                dataQueue.Clear();
+                dataReceivedEvent.Reset();
+            }
         }
 
         private void ReadThreadProc(bool isProgrammingMode, CancellationToken token)
