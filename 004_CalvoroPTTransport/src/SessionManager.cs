@@ -85,22 +85,22 @@ namespace Calvoro.PT.Transport
 
         public IEnumerable<string> Ports
         {
-            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(deviceSession => deviceSession.Key); }
+            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(deviceSession => deviceSession.Key).ToList(); }
         }
 
         public IEnumerable<string> ConnectedPorts
         {
-            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Where(deviceSession => deviceSession.Value.Connected).Select(deviceSession => deviceSession.Key); }
+            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Where(deviceSession => deviceSession.Value.Connected).Select(deviceSession => deviceSession.Key).ToList(); }
         }
 
         public IEnumerable<DeviceSession> Sessions
         {
-            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(DeviceSession => DeviceSession.Value); }
+            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(DeviceSession => DeviceSession.Value).ToList(); }
         }
 
         public IEnumerable<DeviceSession> ConnectedSessions
         {
-            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Where(deviceSession => deviceSession.Value.Connected).Select(deviceSession => deviceSession.Value); }
+            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Where(deviceSession => deviceSession.Value.Connected).Select(deviceSession => deviceSession.Value).ToList(); }
         }
 
         public DeviceSession GetSession(string portName)
