@@ -47,7 +47,8 @@ namespace Calvoro.PT.Transport.CP210x
                 ret = CP210x_GetDevicePid(tmpHandle, ref _pid);
                 if (ret == ReturnCodes.CP210x_SUCCESS)
                 {
-                    // A device with any other PID is not adopted, so Handle stays Zero.
+                    // A device with any other PID is not adopted: its handle is closed and Handle
+                    // stays Zero.
                     if (_pid == 0xEA60) { // felix PID
                         handle_ = tmpHandle;
                     }
@@ -56,10 +57,15 @@ namespace Calvoro.PT.Transport.CP210x
                         handle_ = tmpHandle;
                         return;
                     }
+                    else
+                    {
+                        CP210x_Close(tmpHandle);
+                    }
                 }
                 else
                 {
                     log.Error(String.Format("CP210x_GetDevicePid failed! ret = {0}", ret));
+                    CP210x_Close(tmpHandle);
                     throw new DriverException((uint)ret, "Failed to get device PID");
                 }
             }
