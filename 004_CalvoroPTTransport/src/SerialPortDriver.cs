@@ -251,18 +251,26 @@ namespace Calvoro.PT.Transport
 
             log.Info("Disconnecting port " + port_name);
 
-            // Errors here are swallowed so the power state is still released and the close is
-            // still logged.
+            // Errors here are logged, not thrown, so the power state is still released and the
+            // close is still logged.
             try
             {
-                // Set the port speed to initial speed, so it is compatible with all devices
-                this.SetLowSpeed();
-                // Discard data in in-buffer
-                this.serialPort_.DiscardInBuffer();
-                this.serialPort_.Close();
+                try
+                {
+                    // Set the port speed to initial speed, so it is compatible with all devices
+                    this.SetLowSpeed();
+                    // Discard data in in-buffer
+                    this.serialPort_.DiscardInBuffer();
+                }
+                finally
+                {
+                    // Closed even when the lines above throw, e.g. after the device was unplugged.
+                    this.serialPort_.Close();
+                }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error(e.Message);
             }
             // ES_CONTINUOUS alone clears the system-required flag set by PreventPowerSave on this
             // thread.
