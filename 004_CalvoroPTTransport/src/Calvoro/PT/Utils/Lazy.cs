@@ -49,12 +49,13 @@ where T : class
                     value_ = createValueFunc_.Invoke();
                     isValueCreated_ = true;
                 }
-            }
 
-            // Compiler requests to supress an error: "value may be null"
+                // Read under the lock, so a Release on another thread cannot null it in between.
+                // Compiler requests to supress an error: "value may be null"
 #pragma warning disable CS8603
-            return value_;
+                return value_;
 #pragma warning restore CS8603
+            }
         }
     }
 
