@@ -83,7 +83,7 @@ namespace Calvoro.PT.Transport.CP210x
                 {
                     string registryPath = @"System\CurrentControlSet\Enum\USB\" + parts[4] + @"\" + parts[5] + @"\Device Parameters";
 
-                    RegistryKey pKey = Registry.LocalMachine.OpenSubKey(registryPath);
+                    using RegistryKey pKey = Registry.LocalMachine.OpenSubKey(registryPath);
                     if (pKey == null)
                     {
                         log.Error(String.Format(@"Failed to get registry value HKLM\{0}", registryPath));
