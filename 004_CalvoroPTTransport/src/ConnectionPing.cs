@@ -13,6 +13,7 @@ internal class ConnectionPing
     public string PingString { get; set; }
 
     private readonly AutoResetEvent stopPingEvent_ = new(false);
+    private Thread pingThread_;
     private IDriver serialPort_;
 
     public ConnectionPing(IDriver serialPort)
@@ -27,17 +28,18 @@ internal class ConnectionPing
     public void StartPing()
     {
         log.Info("Starting the ping");
-        // Set releases a ping thread still waiting so it exits. Reset then leaves the event
-        // unsignalled for the new thread.
+        // Set makes an earlier ping thread exit, and the join waits until it has, even when it
+        // was busy writing. Reset then leaves the event unsignalled for the new thread.
         stopPingEvent_.Set();
+        pingThread_?.Join();
         stopPingEvent_.Reset();
 
-        Thread pingThread = new(new ThreadStart(PingThreadProc))
+        pingThread_ = new(new ThreadStart(PingThreadProc))
         {
             IsBackground = true
         };
 
-        pingThread.Start();
+        pingThread_.Start();
 
         log.Info("Ping started");
     }
@@ -54,7 +56,7 @@ internal class ConnectionPing
             // Any exception from the write is taken as a lost connection.
             try
             {
-                serialPort_.Write("");
+                serialPort_.Write(PingString);
             }
             catch (Exception err)
             {
