@@ -20,14 +20,12 @@ public class TransportTests
         Assert.False(crc.VerifyCRC(ref tampered));
     }
 
-    [Theory]
-    [InlineData("Prog.erase=202", 202)]
-    [InlineData("version=7", 7)]
-    public void BoxAnswersBecomeErrorsWithTheirCode(string failure, int code)
+    /// <summary>Connects to a stand-in box started with options and hands over the session.</summary>
+    static void WithBox(Action<DeviceSession> use, params string[] options)
     {
         var dir = Repo.TempDir();
         var oldDir = Directory.GetCurrentDirectory();
-        using var box = StandIn.Box(dir, "COM7", "4660", "--fail", failure);
+        using var box = StandIn.Box(dir, "COM7", "4660", options);
         Directory.SetCurrentDirectory(dir);
         var session = new SessionManager();
         try
@@ -37,19 +35,7 @@ public class TransportTests
             device.ConnectPort();
             device.SetCompatibleSpeed();
             device.StartPortCommunication(false);
-            var ib30 = device.Transport.GetIB30Commands();
-            if (failure.StartsWith("Prog"))
-            {
-                var error = Assert.Throws<TransportError>(() => device.Transport.GetProgCommands().Erase());
-                Assert.Equal((uint)code, error.ErrorCode);
-                Assert.StartsWith($"Error {code}:", error.Message);
-            }
-            else
-            {
-                var nack = Assert.Throws<NackResponseException>(() => ib30.GetVersion(out _, out _, out _, out _, out _, out _, out _, out _));
-                Assert.Equal(code, nack.NackResponseType);
-                Assert.Contains("IB30 is busy", nack.Message);
-            }
+            use(device);
             device.DisconnectPort();
         }
         finally
@@ -57,5 +43,49 @@ public class TransportTests
             Directory.SetCurrentDirectory(oldDir);
         }
         Directory.Delete(dir, true);
+    }
+
+    [Theory]
+    [InlineData("Prog.erase=202", 202)]
+    [InlineData("version=7", 7)]
+    public void BoxAnswersBecomeErrorsWithTheirCode(string failure, int code) => WithBox(device =>
+    {
+        var ib30 = device.Transport.GetIB30Commands();
+        if (failure.StartsWith("Prog"))
+        {
+            var error = Assert.Throws<TransportError>(() => device.Transport.GetProgCommands().Erase());
+            Assert.Equal((uint)code, error.ErrorCode);
+            Assert.StartsWith($"Error {code}:", error.Message);
+        }
+        else
+        {
+            var nack = Assert.Throws<NackResponseException>(() => ib30.GetVersion(out _, out _, out _, out _, out _, out _, out _, out _));
+            Assert.Equal(code, nack.NackResponseType);
+            Assert.Contains("IB30 is busy", nack.Message);
+        }
+    }, "--fail", failure);
+
+    [Fact]
+    public void FlashReadWithoutItsNextChunkIsATransportError() => WithBox(device =>
+    {
+        // The box announces more chunks (224) and then stays silent.
+        Assert.Throws<TransportException>(() => device.Transport.GetProgCommands().UploadFlash(0, 16));
+    }, "--fail", "Prog.upload_flash=224");
+
+    [Fact]
+    public void ReplyAfterTimeoutIsNotTakenForTheNextOperation()
+    {
+        TaskPool<string, string>? pool = null;
+        pool = new TaskPool<string, string>(message =>
+        {
+            if (message != "first") Task.Run(() => { Thread.Sleep(200); pool!.FetchResult(message + " done", 5000); });
+        });
+        pool.StartOperation("first");
+        Assert.Throws<TaskPoolNoResponseException>(() => pool.GetResult(100));
+        pool.FinishOperation();
+        pool.FetchResult("first done", 1000);
+        pool.StartOperation("second");
+        Assert.Equal("second done", pool.GetResult(5000));
+        pool.FinishOperation();
     }
 }
