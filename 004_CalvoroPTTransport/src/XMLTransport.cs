@@ -514,13 +514,12 @@ namespace Calvoro.PT.Transport
         IEnumerable<string> IProgCommands.UploadFlash(int addr, int len)
         {
             var request = ProgCommands.upload_flash(addr, len);
-            // The request and all its chunk replies are exchanged under sendCommandGuard, so no
-            // other command can interleave its reply.
+            var responsesList = new List<ReadFlashRecord>();
+            // The request and its chunk replies are exchanged under sendCommandGuard, so that no
+            // other command can interleave its own.
             lock (sendCommandGuard)
             {
                 SendMessage(request);
-
-                var responsesList = new List<ReadFlashRecord>();
 
                 var callback = new Func<string, bool>((string response) =>
                 {
@@ -540,40 +539,40 @@ namespace Calvoro.PT.Transport
                 var acceptableMessages = new List<string>() { GetMessageID(request), "Progread_flash" };
 
                 GetMultipleMessages(callback, timeout: 10000 /*ms*/, acceptableResponses: acceptableMessages);
-
-                // The last chunk must report 0. If no chunk arrived, this check is skipped and the
-                // end-address check below throws unless len is 0.
-                if(responsesList.Count > 0 && responsesList.Last().ErrorCode != 0)
-                {
-                    var errorMessage = XMLTransportErrorCodes.GetErrorMessage(responsesList.Last().ErrorCode);
-                    throw new TransportError(responsesList.Last().ErrorCode, errorMessage);
-                }
-
-                var dataList = new List<string>();
-                int curAdress = addr;
-
-                foreach (var responce in responsesList)
-                {
-                    // Each chunk must start where the previous one ended. For example, with addr
-                    // 0x1000 and a first chunk of length 0x100, the next chunk must start at 0x1100.
-                    CheckIdenticalAddr(responce.Adress, curAdress);
-                    // Failed() ignores the proceed code, so only real error codes on intermediate
-                    // chunks throw here.
-                    if (XMLTransportErrorCodes.Failed(responce.ErrorCode))
-                    {
-                        var message = XMLTransportErrorCodes.GetErrorMessage(responce.ErrorCode);
-                        throw new TransportError(responce.ErrorCode, message);
-                    }
-                    curAdress = responce.Adress + responce.Length;
-                    dataList.Add(responce.Data);
-                }
-
-                // The chunks must end exactly at addr + len; a short or overlong read is reported as
-                // error 202.
-                CheckIdenticalAddr(addr + len, curAdress);
-
-                return dataList;
             }
+
+            // The last chunk must report 0. If no chunk arrived, this check is skipped and the
+            // end-address check below throws unless len is 0.
+            if(responsesList.Count > 0 && responsesList.Last().ErrorCode != 0)
+            {
+                var errorMessage = XMLTransportErrorCodes.GetErrorMessage(responsesList.Last().ErrorCode);
+                throw new TransportError(responsesList.Last().ErrorCode, errorMessage);
+            }
+
+            var dataList = new List<string>();
+            int curAdress = addr;
+
+            foreach (var responce in responsesList)
+            {
+                // Each chunk must start where the previous one ended. For example, with addr
+                // 0x1000 and a first chunk of length 0x100, the next chunk must start at 0x1100.
+                CheckIdenticalAddr(responce.Adress, curAdress);
+                // Failed() ignores the proceed code, so only real error codes on intermediate
+                // chunks throw here.
+                if (XMLTransportErrorCodes.Failed(responce.ErrorCode))
+                {
+                    var message = XMLTransportErrorCodes.GetErrorMessage(responce.ErrorCode);
+                    throw new TransportError(responce.ErrorCode, message);
+                }
+                curAdress = responce.Adress + responce.Length;
+                dataList.Add(responce.Data);
+            }
+
+            // The chunks must end exactly at addr + len; a short or overlong read is reported as
+            // error 202.
+            CheckIdenticalAddr(addr + len, curAdress);
+
+            return dataList;
         }
 
         class ReadFlashRecord
