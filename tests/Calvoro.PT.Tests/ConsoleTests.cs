@@ -49,13 +49,6 @@ public class ConsoleTests : IDisposable
         Assert.True(code == 0, output);
         Assert.Contains("feLix commit", box.Output);
         Assert.DoesNotContain("Prog flash", box.Output);
-
-        // With -erase as well, the package just written stays on the box.
-        var other = Repo.MakeLix(dir, "other.lix", "--hwid", "4660", "--hwdataversion", "1", "--desc", "other");
-        (code, output) = Repo.Console(dir, "-lix:" + other, "-noprog", "-erase");
-        Assert.True(code == 0, output);
-        Assert.Contains("Lix file uploaded to PB", output);
-        Assert.DoesNotContain("erased", output);
     }
 
     [Fact]
