@@ -13,7 +13,6 @@ namespace Calvoro.PT.Core
 {
     public class CoreLogic : IDisposable
     {
-        public static uint IbCompatibility { get; private set; }
         public static readonly int FwVersionMajor = 0;
         public static readonly int FwVersionMinor = 0;
         public static int GuiVersionMajor { get { return Assembly.GetEntryAssembly().GetName().Version.Major; } }
@@ -286,9 +285,7 @@ namespace Calvoro.PT.Core
             uint target = 0, lix_version_major = 0, lix_version_minor = 0, ib_version_major = 0, ib_version_minor = 0;
             session.StartPortCommunication(false);
             ib30.GetVersion(out var ib_compatibility, out target, out major, out minor, out ib_version_major, out ib_version_minor, out lix_version_major, out lix_version_minor);
-            // This static value is shared by every session, so it holds the compatibility level of
-            // the box queried most recently. Each port's own level is kept apart as well.
-            IbCompatibility = ib_compatibility;
+            // Each port keeps the compatibility level of its own box.
             m_ibCompatibilityDict[session.PortName] = ib_compatibility;
             // A target value other than 100 is rejected as firmware of the wrong kind, even when
             // the version numbers match.

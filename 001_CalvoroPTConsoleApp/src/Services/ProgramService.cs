@@ -469,13 +469,14 @@ namespace Calvoro.PT.ConsoleApp.Services
                     Console.WriteLine("Start uploading to PB: " + _lixFile);
                     // With noProg the package is uploaded without programming; the LoadToPB state
                     // then ends the run after upload, without erasing it.
-                    _currentState = _noProg ? StateAction.LoadToPB : StateAction.ProgramDevice;
                     if (_noProg)
                     {
+                        _currentState = StateAction.LoadToPB;
                         _coreLogic.DownloadLixFile(_portName, _lixFile, false);
                     }
                     else
                     {
+                        _currentState = StateAction.ProgramDevice;
                         _coreLogic.DownloadLixFileAndProgram(_portName, _lixFile, false);
                     }
                 }

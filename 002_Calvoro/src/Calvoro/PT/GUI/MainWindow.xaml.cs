@@ -363,9 +363,9 @@ namespace Calvoro.PT.GUI
         {
             coreLogic_.OnInputFileSelected();
 
-            // A lower-cased path ending in ".lix" is routed as a lix file. Everything else,
-            // including .mot, goes to the hex handler.
-            if (args.FileName.ToLower().EndsWith(".lix"))
+            // A path ending in ".lix" is routed as a lix file. Everything else, including .mot,
+            // goes to the hex handler.
+            if (WorkspaceControl.IsLixFile(args.FileName))
             {
                 coreLogic_.OnLixFileSelected(args.Port, args.FileName, args.IsFromExpertTab, args.IsFromCloudTab);
             }

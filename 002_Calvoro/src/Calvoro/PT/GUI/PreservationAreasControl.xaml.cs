@@ -89,11 +89,7 @@ public partial class PreservationAreasControl : UserControl
         bool value = (bool)e.NewValue;
         var preservationControl = obj as PreservationAreasControl;
         preservationControl.UpdatePreservationValidationRules();
-
-        // Allowing editing shows the list and label as well, as preservation being on does.
-        Visibility visibility = preservationControl.PreservationEnabled || preservationControl.PreservationEditEnabled ? Visibility.Visible : Visibility.Hidden;
-        preservationControl.preservationInfo.Visibility = visibility;
-        preservationControl.preservationLabel.Visibility = visibility;
+        preservationControl.UpdateAreasVisibility();
     }
 
     /// <summary>
@@ -116,19 +112,24 @@ public partial class PreservationAreasControl : UserControl
     private static void OnPreservationEnabledChangedCallback(System.Windows.DependencyObject obj, System.Windows.DependencyPropertyChangedEventArgs e)
     {
         (obj as PreservationAreasControl).UpdatePreservationValidationRules();
-        var preservationControl = obj as PreservationAreasControl;
+        (obj as PreservationAreasControl).UpdateAreasVisibility();
+    }
 
-        // The list and label show while preservation is on or editing is allowed. Hidden, unlike
-        // Collapsed, keeps their layout space, so the Add button does not shift.
-        if ((bool)e.NewValue || preservationControl.PreservationEditEnabled)
+    /// <summary>
+    /// The list and label show while preservation is on or editing is allowed. Hidden, unlike
+    /// Collapsed, keeps their layout space, so the Add button does not shift.
+    /// </summary>
+    private void UpdateAreasVisibility()
+    {
+        if (PreservationEnabled || PreservationEditEnabled)
         {
-            preservationControl.preservationInfo.Visibility = Visibility.Visible;
-            preservationControl.preservationLabel.Visibility = Visibility.Visible;
+            preservationInfo.Visibility = Visibility.Visible;
+            preservationLabel.Visibility = Visibility.Visible;
         }
         else
         {
-            preservationControl.preservationInfo.Visibility = Visibility.Hidden;
-            preservationControl.preservationLabel.Visibility = Visibility.Hidden;
+            preservationInfo.Visibility = Visibility.Hidden;
+            preservationLabel.Visibility = Visibility.Hidden;
         }
     }
 

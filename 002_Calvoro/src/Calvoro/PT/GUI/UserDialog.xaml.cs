@@ -124,13 +124,10 @@ namespace Calvoro.PT.GUI
 
         private void InitYesNoDialog(DialogType dialogType)
         {
-            // A question still waiting is answered as cancelled, and its buttons go, before the
-            // new message replaces it.
-            _buttonClickTcs?.TrySetResult(true);
+            EndPendingDialog();
             _buttonClickTcs = new TaskCompletionSource<bool>();
             DoAction(() =>
             {
-                buttonStack.Children.Clear();
                 InitImage(dialogType);
 
                 Button okButton = new Button
@@ -176,13 +173,10 @@ namespace Calvoro.PT.GUI
 
         private void InitOkDialog(DialogType dialogType)
         {
-            // A question still waiting is answered as cancelled, and its buttons go, before the
-            // new message replaces it.
-            _buttonClickTcs?.TrySetResult(true);
+            EndPendingDialog();
             _buttonClickTcs = new TaskCompletionSource<bool>();
             DoAction(() =>
             {
-                buttonStack.Children.Clear();
                 InitImage(dialogType);
 
                 Button okButton = new Button
@@ -234,6 +228,16 @@ namespace Calvoro.PT.GUI
                 // Focuses the first button, which is OK in both layouts.
                 Keyboard.Focus(buttonStack.Children.OfType<Button>().FirstOrDefault());
             });
+        }
+
+        /// <summary>
+        /// A question still waiting is answered as cancelled, and its buttons go, before a new
+        /// message replaces it.
+        /// </summary>
+        private void EndPendingDialog()
+        {
+            _buttonClickTcs?.TrySetResult(true);
+            HideDialog();
         }
 
         public void HideDialog()
