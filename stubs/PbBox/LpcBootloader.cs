@@ -1,7 +1,7 @@
 // Stand-in for the Programming Box's own serial bootloader (the LPC ISP boot code in the box's
 // microcontroller), which the tool's IBProgrammer (003_CalvoroPTCore/src/IBProgrammer.cs) talks to
 // when it upgrades the box's firmware. Written only from what IBProgrammer sends and expects, and
-// from how GPIO.cs (004_CalvoroPTTransport/src/CP210x/GPIO.cs) resets the box into it.
+// from how GPIO.cs (Calvoro.PT.Transport/src/CP210x/GPIO.cs) resets the box into it.
 //
 // The tool ends every line it writes with "\n\r"; this bootloader ends its lines with "\r\n".
 // Echo is on (IBProgrammer never turns it off): every line received after '?' is sent back before

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Silicon Labs CP210x driver libraries (CP210xManufacturing.dll,
  * CP210xRuntime.dll) and for kernel32.dll's SetThreadExecutionState, built for Linux.
- * Only the functions that 004_CalvoroPTTransport imports (the CP210x folder, SerialPortDriver.cs).
+ * Only the functions that Calvoro.PT.Transport imports (the CP210x folder, SerialPortDriver.cs).
  *
  * A device is "plugged in" while a stand-in box's link COM<n> (a symbolic link to its
  * pseudo-terminal) exists in the current working directory; devices are numbered in the
