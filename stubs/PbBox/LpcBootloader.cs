@@ -1,5 +1,5 @@
 // Stand-in for the Programming Box's own serial bootloader (the LPC ISP boot code in the box's
-// microcontroller), which the tool's IBProgrammer (003_CalvoroPTCore/src/IBProgrammer.cs) talks to
+// microcontroller), which the tool's IBProgrammer (Calvoro.PT.Core/src/IBProgrammer.cs) talks to
 // when it upgrades the box's firmware. Written only from what IBProgrammer sends and expects, and
 // from how GPIO.cs (Calvoro.PT.Transport/src/CP210x/GPIO.cs) resets the box into it.
 //
