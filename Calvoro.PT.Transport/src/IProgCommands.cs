@@ -5,7 +5,7 @@ namespace Calvoro.PT.Transport
 {
     public interface IProgCommands
     {
-        void VerifyType(out string expectedType, out string connectedTye, out string id);
+        void VerifyType(out string expectedType, out string connectedType, out string id);
         /// <summary>
         /// Reports a mismatch address through the out parameter.
         /// </summary>

@@ -12,10 +12,10 @@ namespace Calvoro.PT.Transport
     /// <summary>
     /// Carries the address value given by the thrower. It can only be set at construction.
     /// </summary>
-    public class ProgrammingCommandExcpetion : TransportException
+    public class ProgrammingCommandException : TransportException
     {
         public int LastAddressProcessed { get; private set; }
-        public ProgrammingCommandExcpetion(string message, int lastAddressProcessed) : base(message)
+        public ProgrammingCommandException(string message, int lastAddressProcessed) : base(message)
         {
             this.LastAddressProcessed = lastAddressProcessed;
         }
