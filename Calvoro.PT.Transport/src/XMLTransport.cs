@@ -244,12 +244,12 @@ namespace Calvoro.PT.Transport
             Thread.Sleep(TimeSpan.FromMilliseconds(50));
         }
 
-        void IIB30Commands.GetVersion(out uint comp, out uint id, out uint major, out uint minor, out uint fwmajor, out uint fwminor, out uint protminor, out uint protmajor)
+        void IIB30Commands.GetVersion(out uint comp, out uint id, out uint major, out uint minor, out uint fwmajor, out uint fwminor, out uint protmajor, out uint protminor)
         {
             // The 3000 ms passed here bounds the whole wait, although each inner read may wait up
             // to 10000 ms.
             var response = SendCommandAndWaitForResponseSafeAsync(IB30Commands.version(), 3000);
-            IB30Commands.version_ParseResponse(response, out major, out minor, out id, out comp, out fwmajor, out fwminor, out protminor, out protmajor);
+            IB30Commands.version_ParseResponse(response, out major, out minor, out id, out comp, out fwmajor, out fwminor, out protmajor, out protminor);
         }
 
         void IFelixCommands.Erase()
