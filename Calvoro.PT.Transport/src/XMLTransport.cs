@@ -248,7 +248,7 @@ namespace Calvoro.PT.Transport
         {
             // The 3000 ms passed here bounds the whole wait, although each inner read may wait up
             // to 10000 ms.
-            var response = SendCommandAndWaitForResponseSafeAsync(IB30Commands.version(), 3000);
+            var response = SendCommandAndWaitForResponseSafe(IB30Commands.version(), 3000);
             IB30Commands.version_ParseResponse(response, out major, out minor, out id, out comp, out fwmajor, out fwminor, out protmajor, out protminor);
         }
 
@@ -596,7 +596,7 @@ namespace Calvoro.PT.Transport
         /// Holds the guard for the whole send-and-wait, so no other command can interleave its
         /// reply.
         /// </summary>
-        private string SendCommandAndWaitForResponseSafeAsync(string command, int timeout)
+        private string SendCommandAndWaitForResponseSafe(string command, int timeout)
         {
             lock (sendCommandGuard)
             {
