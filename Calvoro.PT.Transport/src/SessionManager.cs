@@ -95,7 +95,7 @@ namespace Calvoro.PT.Transport
 
         public IEnumerable<DeviceSession> Sessions
         {
-            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(DeviceSession => DeviceSession.Value).ToList(); }
+            get { lock (deviceSessionsDict_) return deviceSessionsDict_.Select(deviceSession => deviceSession.Value).ToList(); }
         }
 
         public IEnumerable<DeviceSession> ConnectedSessions

@@ -66,14 +66,14 @@ namespace Calvoro.PT.Transport.CP210x
             {
                 DeviceInfo device = devices[j];
                 // Mapping '#' to '\' makes one Split treat both characters as separators.
-                string tmp = device.productString.Replace('#', '\\').ToString();
-                log.Info(tmp);
-                String[] parts = tmp.Split('\\');
+                string devicePath = device.productString.Replace('#', '\\').ToString();
+                log.Info(devicePath);
+                String[] parts = devicePath.Split('\\');
                 // parts[4] and parts[5] name the device's key under Enum\USB, so at least six
                 // segments are required.
                 if (parts.GetLength(0) < 6)
                 {
-                    log.Error(String.Format("Failed to split the product string {0} correctly", tmp));
+                    log.Error(String.Format("Failed to split the product string {0} correctly", devicePath));
                     continue;
                 }
 

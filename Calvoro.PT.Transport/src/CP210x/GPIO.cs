@@ -42,9 +42,9 @@ namespace Calvoro.PT.Transport.CP210x
                 {
                     // Rewrites the product string with the stored value; length + 1 counts the
                     // terminating character.
-                    StringBuilder temp = new StringBuilder();
-                    temp.Append(portInfo.ProductString);
-                    CP210x_SetProductString(device.Handle, temp, (uint)(temp.Length + 1), true);
+                    StringBuilder productString = new StringBuilder();
+                    productString.Append(portInfo.ProductString);
+                    CP210x_SetProductString(device.Handle, productString, (uint)(productString.Length + 1), true);
 
                     // Order matters: GPIO_1 is pulsed low while GPIO_0 is held low, then GPIO_0 is
                     // released, with 100 ms after each step.
