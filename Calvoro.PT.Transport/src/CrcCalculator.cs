@@ -16,7 +16,7 @@ public class CrcCalculator
 
     public void AppendCRC(ref string message)
     {
-        int crc = (int)algorithm_.Calculate(message);
+        int crc = algorithm_.Calculate(message);
 #pragma warning disable CA1305 // Specify IFormatProvider
         // The CRC becomes four upper-case hex digits, e.g. 0x1A2 is appended as "01A2".
         message += crc.ToString("X4").PadLeft(4, '0');
