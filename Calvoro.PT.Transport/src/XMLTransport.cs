@@ -756,8 +756,7 @@ namespace Calvoro.PT.Transport
             {
                 // The arithmetic is uint, so work_percent_steps above 42949672 wraps the product.
                 // A total of 0 is excluded by the check above, which avoids division by zero.
-                uint p = (work_percent_steps * 100) / total_percent_steps;
-                callbackActionsDict_[ackMessageID].Invoke((p).ToString());
+                callbackActionsDict_[ackMessageID].Invoke(((work_percent_steps * 100) / total_percent_steps).ToString());
             }
 
             return timeout;
@@ -848,8 +847,7 @@ namespace Calvoro.PT.Transport
 
             // Attribute order matters: only the first attribute counts, and it has to be cmd or
             // resp.
-            var messageID = rootElement.Name + rootElement.FirstAttribute.Value;
-            return messageID;
+            return rootElement.Name + rootElement.FirstAttribute.Value;
         }
 
         public IIB30Commands GetIB30Commands()
