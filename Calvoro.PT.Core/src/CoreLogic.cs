@@ -56,8 +56,8 @@ namespace Calvoro.PT.Core
         public async Task OnUSBDeviceChanged(bool isConnected, uint numDevices, bool inFastMode, Action<uint> onDevicesDetected)
         {
             log.Info("=====================================================");
-            var deviceName = isConnected ? "connected" : "removed";
-            log.Info("Device " + deviceName + "; Currently " + numDevices + " devices are connected");
+            var deviceChange = isConnected ? "connected" : "removed";
+            log.Info("Device " + deviceChange + "; Currently " + numDevices + " devices are connected");
             log.Info("=====================================================");
 
             fastCommunication_ = inFastMode;
@@ -850,7 +850,7 @@ namespace Calvoro.PT.Core
             }
         }
 
-        private void GetExtendedFlashData(LixFileTargetEntry lixFile, ILixSettingsEntry targetEntry, string portName, IProgressCallback progressCallback, out BinaryDataContainer bootloaderData, out BinaryDataContainer extflashData)
+        private void GetExtendedFlashData(LixFileTargetEntry lixEntry, ILixSettingsEntry targetEntry, string portName, IProgressCallback progressCallback, out BinaryDataContainer bootloaderData, out BinaryDataContainer extflashData)
         {
             bool dataLoaded = false;
 
@@ -860,7 +860,7 @@ namespace Calvoro.PT.Core
             bootloaderData = null;
             extflashData = null;
 
-            if (lixFile.DeviceType == "M")
+            if (lixEntry.DeviceType == "M")
             {
                 if (string.IsNullOrEmpty(bootloaderFile) == false || string.IsNullOrEmpty(externalFlashFile) == false)
                 {
@@ -869,16 +869,16 @@ namespace Calvoro.PT.Core
                         progressCallback.StartProgress("Loading bootloader/external flash data for M target");
                         if (string.IsNullOrEmpty(bootloaderFile) == false)
                         {
-                            bootloaderData = lixFile.GetBinaryDataFromFile(bootloaderFile);
-                            lixFile.BootloaderFileDescription = bootloaderFile;
+                            bootloaderData = lixEntry.GetBinaryDataFromFile(bootloaderFile);
+                            lixEntry.BootloaderFileDescription = bootloaderFile;
                             progressCallback.OnProgress(20);
                             dataLoaded = true;
                         }
 
                         if (string.IsNullOrEmpty(externalFlashFile) == false)
                         {
-                            extflashData = lixFile.GetBinaryDataFromFile(externalFlashFile);
-                            lixFile.ExternalflashFileName = externalFlashFile;
+                            extflashData = lixEntry.GetBinaryDataFromFile(externalFlashFile);
+                            lixEntry.ExternalflashFileName = externalFlashFile;
                             progressCallback.OnProgress(80);
                             dataLoaded = true;
                         }
@@ -895,7 +895,7 @@ namespace Calvoro.PT.Core
             }
             else
             {
-                if (string.IsNullOrEmpty(bootloaderFile) == false || lixFile.DeviceType == "H" || lixFile.DeviceType == "Q" )
+                if (string.IsNullOrEmpty(bootloaderFile) == false || lixEntry.DeviceType == "H" || lixEntry.DeviceType == "Q" )
                 {
                     if (string.IsNullOrEmpty(externalFlashFile) == false)
                     {
@@ -904,15 +904,15 @@ namespace Calvoro.PT.Core
                             progressCallback.StartProgress("Loading extended flash data");
                             if (string.IsNullOrEmpty(bootloaderFile) == false)
                             {
-                                bootloaderData = lixFile.GetBinaryDataFromFile(bootloaderFile);
-                                lixFile.BootloaderFileDescription = bootloaderFile;
+                                bootloaderData = lixEntry.GetBinaryDataFromFile(bootloaderFile);
+                                lixEntry.BootloaderFileDescription = bootloaderFile;
                                 progressCallback.OnProgress(20);
                             }
-                            extflashData = lixFile.GetBinaryDataFromFile(externalFlashFile);
+                            extflashData = lixEntry.GetBinaryDataFromFile(externalFlashFile);
                             progressCallback.OnProgress(100);
                             progressCallback.OnProgressFinished();
-                            lixFile.BootloaderFileDescription = bootloaderFile;
-                            lixFile.ExternalflashFileName = externalFlashFile;
+                            lixEntry.BootloaderFileDescription = bootloaderFile;
+                            lixEntry.ExternalflashFileName = externalFlashFile;
                             dataLoaded = true;
                         }
                         catch (Exception ex)
@@ -926,8 +926,8 @@ namespace Calvoro.PT.Core
 
             if (dataLoaded == false)
             {
-                lixFile.BootloaderFileDescription = string.Empty;
-                lixFile.ExternalflashFileName = string.Empty;
+                lixEntry.BootloaderFileDescription = string.Empty;
+                lixEntry.ExternalflashFileName = string.Empty;
             }
         }
 
@@ -1146,7 +1146,7 @@ namespace Calvoro.PT.Core
             return true;
         }
 
-        private void DownloadFelixFile(IFelixCommands transport,
+        private void DownloadFelixFile(IFelixCommands felixCmds,
                                        IEnumerable<string> instructions,
                                        BinaryDataContainer dataStorage,
                                        BinaryDataContainer dataBootloaderStorage,
@@ -1158,7 +1158,7 @@ namespace Calvoro.PT.Core
             uint index = 0;
             foreach (var instruction in instructions)
             {
-                transport.DownloadInstr(index, instruction);
+                felixCmds.DownloadInstr(index, instruction);
                 ++index;
             }
 
@@ -1179,20 +1179,20 @@ namespace Calvoro.PT.Core
             // Blocks are sent in a fixed order: image, then bootloader, then external flash.
             // imageBlocksWritten is passed by ref so the count carries over from one container to
             // the next.
-            SendBinaryDataImage(dataStorage, progressCallback, blocksCount, ref imageBlocksWritten, transport.DownloadImage);
+            SendBinaryDataImage(dataStorage, progressCallback, blocksCount, ref imageBlocksWritten, felixCmds.DownloadImage);
             if (existBootloader)
             {
-                SendBinaryDataImage(dataBootloaderStorage, progressCallback, blocksCount, ref imageBlocksWritten, transport.DownloadBootloader);
+                SendBinaryDataImage(dataBootloaderStorage, progressCallback, blocksCount, ref imageBlocksWritten, felixCmds.DownloadBootloader);
             }
             if (existExternalFile)
             {
-                SendBinaryDataImage(dataExtFileStorage, progressCallback, blocksCount, ref imageBlocksWritten, transport.DownloadExtFlash);
+                SendBinaryDataImage(dataExtFileStorage, progressCallback, blocksCount, ref imageBlocksWritten, felixCmds.DownloadExtFlash);
             }
 
             // Only the last target commits with an empty argument; every earlier target passes
             // "yes". This argument is the only way the box can tell whether more targets follow in
             // the same package.
-            transport.Commit(isLastTarget ? string.Empty : "yes");
+            felixCmds.Commit(isLastTarget ? string.Empty : "yes");
         }
 
         private void SendBinaryDataImage(BinaryDataContainer data, IProgressCallback progressCallback, int blocksCount, ref int writtenBlocks, Action<int, string> command)
@@ -1218,9 +1218,9 @@ namespace Calvoro.PT.Core
             message.AddRange(Encoding.ASCII.GetBytes($"<instr HWtype='{progType}'>"));
             message.AddRange(Encoding.ASCII.GetBytes("<erase type='all' />"));
 
-            foreach (var flashInstructions in dataStorage.GetFlashInstructions())
+            foreach (var flashInstruction in dataStorage.GetFlashInstructions())
             {
-                message.AddRange(Encoding.ASCII.GetBytes($"<flash addr='{flashInstructions.Address:X}' len='{flashInstructions.Length:X}' />"));
+                message.AddRange(Encoding.ASCII.GetBytes($"<flash addr='{flashInstruction.Address:X}' len='{flashInstruction.Length:X}' />"));
             }
             if (preservationAreas != null)
             {
@@ -1377,19 +1377,19 @@ namespace Calvoro.PT.Core
             workspaceMgr_.GetWorkspace(session.PortName).Status("Erasing the target device");
             var progCmds = session.Transport.GetProgCommands();
             var progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
-            var t = session.Transport;
+            var transport = session.Transport;
             // The box reports progress as decimal text. A non-numeric message makes int.Parse
             // throw inside the transport callback.
-            Action<string> finishCB = (progressStr) =>
+            Action<string> progressCB = (progressStr) =>
             {
                 int intProgress = int.Parse(progressStr);
                 progressCallback.OnProgress(intProgress);
             };
             
-            var messageID = t.GetMessageID(MessageID.MsgID_Progress);
+            var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
             // The progress callback is registered for the length of the operation and removed in
             // the finally block, so a failed command does not leave a stale handler on the port.
-            t.AddCallback(messageID, finishCB);
+            transport.AddCallback(messageID, progressCB);
             progressCallback.StartProgress("Erasing the target device firmware");
             try
             {
@@ -1398,7 +1398,7 @@ namespace Calvoro.PT.Core
             finally
             {
                 progressCallback.OnProgress(100);
-                t.RemoveCallback(messageID);
+                transport.RemoveCallback(messageID);
             }
 
             return true;
@@ -1602,13 +1602,13 @@ namespace Calvoro.PT.Core
             var progCmds = transport.GetProgCommands();
             Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
-            Action<string> finishCB = (progressStr) =>
+            Action<string> progressCB = (progressStr) =>
             {
                 int intProgress = int.Parse(progressStr);
                 progressCallback.OnProgress(intProgress);
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
-            transport.AddCallback(messageID, finishCB);
+            transport.AddCallback(messageID, progressCB);
             progressCallback.StartProgress("Checking the target device");
             string expectedDeviceType, connectedDeviceType, id;
             try
@@ -1723,16 +1723,16 @@ namespace Calvoro.PT.Core
 
         private void DoProgramDevice(DeviceSession session)
         {
-            var t = session.Transport;
-            var progCmds = t.GetProgCommands();
+            var transport = session.Transport;
+            var progCmds = transport.GetProgCommands();
             Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
-            Action<string> finishCB = (progressStr) =>
+            Action<string> progressCB = (progressStr) =>
             {
                 int intProgress = int.Parse(progressStr);
                 progressCallback.OnProgress(intProgress);
             };
-            var messageID = t.GetMessageID(MessageID.MsgID_Progress);
-            t.AddCallback(messageID, finishCB);
+            var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
+            transport.AddCallback(messageID, progressCB);
             workspaceMgr_.GetProgressCallbackInterface(session.PortName).StartProgress("Programming target device");
             try
             {
@@ -1742,7 +1742,7 @@ namespace Calvoro.PT.Core
             finally
             {
                 progressCallback.OnProgressFinished();
-                t.RemoveCallback(messageID);
+                transport.RemoveCallback(messageID);
             }
             workspaceMgr_.GetWorkspace(session.PortName).Status("Programming finished");
         }
@@ -1753,7 +1753,7 @@ namespace Calvoro.PT.Core
             progCB.StartProgress("Programming PB");
             // Programming mode stays on while this block runs. The setter switches it off when the
             // block exits, even when programming throws.
-            using (var t = new ProgrammingModeSetter(session))
+            using (var programmingMode = new ProgrammingModeSetter(session))
             {
                 log.Info("Switched programming mode to true");
 
@@ -1880,13 +1880,13 @@ namespace Calvoro.PT.Core
             var progCmds = transport.GetProgCommands();
             Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
-            Action<string> finishCB = (progressStr) =>
+            Action<string> progressCB = (progressStr) =>
             {
                 int intProgress = int.Parse(progressStr);
                 progressCallback.OnProgress(intProgress);
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
-            transport.AddCallback(messageID, finishCB);
+            transport.AddCallback(messageID, progressCB);
             progressCallback.StartProgress("Comparing target flash");
 
             try
@@ -1955,13 +1955,13 @@ namespace Calvoro.PT.Core
             RecordsStorage storage = new RecordsStorage();
             Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
-            Action<string> finishCB = (progressStr) =>
+            Action<string> progressCB = (progressStr) =>
             {
                 int intProgress = int.Parse(progressStr);
                 progressCallback.OnProgress(intProgress);
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
-            transport.AddCallback(messageID, finishCB);
+            transport.AddCallback(messageID, progressCB);
             progressCallback.StartProgress("Reading target flash");
 
             try

@@ -251,7 +251,7 @@ namespace Calvoro.PT.Core
                 sectorStart -= (ulong)lpcDeviceTypes[detectedDevice].SectorTable[sector];
             }
 
-            var total = (ulong)0;
+            var sectorLength = (ulong)0;
 
             // Goes from high to low, so sector 0 with the vectors and checksum is written last.
             // When i passes 0 it wraps, and the long cast makes it negative, ending the loop.
@@ -270,14 +270,14 @@ namespace Calvoro.PT.Core
                     SendCommandAndConfirm("E " + i + " " + i, Ack, string.Format("Erase sectors {0} {0}", i));
                 }
 
-                // Reused as this sector's length in bytes.
-                total = (ulong)(lpcDeviceTypes[detectedDevice].SectorTable[(int)i]);
+                // This sector's length in bytes.
+                sectorLength = (ulong)(lpcDeviceTypes[detectedDevice].SectorTable[(int)i]);
                 if (i != sector)
                 {
-                    sectorStart -= total;
+                    sectorStart -= sectorLength;
                 }
 
-                DownloadSector(data, i, sectorStart, total, offset, length, detectedDevice, sector + 1);
+                DownloadSector(data, i, sectorStart, sectorLength, offset, length, detectedDevice, sector + 1);
             }
         }
 
@@ -390,10 +390,10 @@ namespace Calvoro.PT.Core
 
             // At most 180 bytes per call, which is four 45-byte lines.
             var count = Math.Min(length, 180);  // NXP says max 45 bytes in uuencoded
-            var ndLines = (ulong)Math.Ceiling(count / (double)BlockLength);
+            var lineCount = (ulong)Math.Ceiling(count / (double)BlockLength);
 
             var written = (ulong)0;
-            for (var i = (ulong)0; i < ndLines; ++i)
+            for (var i = (ulong)0; i < lineCount; ++i)
             {
                 var pos = runFromFlash ? (offset + (BlockLength * i)) : (offset + (BlockLength * i) + 512UL);
                 var len = Math.Min(length - (BlockLength * i), BlockLength);
@@ -607,11 +607,11 @@ namespace Calvoro.PT.Core
         /// </summary>
         private static void GetSectorProgressBorders(ulong sector, ulong totalSectors, out int progressStart, out int progressEnd, out int progressDelta)
         {
-            var endValue = (int)((double)(totalSectors - sector - 1) / totalSectors * 100);
-            progressStart = endValue < 0 ? 0 : endValue;
+            var startValue = (int)((double)(totalSectors - sector - 1) / totalSectors * 100);
+            progressStart = startValue < 0 ? 0 : startValue;
 
-            var startValue = (int)((double)(totalSectors - sector) / totalSectors * 100);
-            progressEnd = startValue > 100 ? 100 : startValue;
+            var endValue = (int)((double)(totalSectors - sector) / totalSectors * 100);
+            progressEnd = endValue > 100 ? 100 : endValue;
 
             progressDelta = progressEnd - progressStart;
         }
