@@ -230,7 +230,6 @@ namespace Calvoro.PT.Core
         private bool GetAndVerifyVersion(DeviceSession session, out uint major, out uint minor)
         {
             var verificationPassed = false;
-            var portName = session.PortName;
 
             major = 0;
             minor = 0;
@@ -273,7 +272,7 @@ namespace Calvoro.PT.Core
 
         private bool VerifyVersion(uint major, uint minor)
         {
-            return ((long)major == FwVersionMajor && (long)minor == FwVersionMinor);
+            return (major == FwVersionMajor && minor == FwVersionMinor);
         }
 
         private void GetVersion(DeviceSession session, out uint major, out uint minor)
@@ -1382,8 +1381,7 @@ namespace Calvoro.PT.Core
             // throw inside the transport callback.
             Action<string> progressCB = (progressStr) =>
             {
-                int intProgress = int.Parse(progressStr);
-                progressCallback.OnProgress(intProgress);
+                progressCallback.OnProgress(int.Parse(progressStr));
             };
             
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
@@ -1501,7 +1499,7 @@ namespace Calvoro.PT.Core
         private void ReadHwIdImpl(DeviceSession session)
         {
             var progCmds = session.Transport.GetProgCommands();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
             progressCallback.StartProgress("Reading hardware ID...");
             uint target, softwareNumber, major, minor, idData, hardwareId, serial, po;
             try
@@ -1527,7 +1525,7 @@ namespace Calvoro.PT.Core
             hwId = null;
 
             var progCmds = session.Transport.GetProgCommands();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
             log.Info($"Reading hardware ID data from device...");
 
             progressCallback.StartProgress($"Reading hardware ID...");
@@ -1600,12 +1598,11 @@ namespace Calvoro.PT.Core
 
             var transport = session.Transport;
             var progCmds = transport.GetProgCommands();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
             Action<string> progressCB = (progressStr) =>
             {
-                int intProgress = int.Parse(progressStr);
-                progressCallback.OnProgress(intProgress);
+                progressCallback.OnProgress(int.Parse(progressStr));
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
             transport.AddCallback(messageID, progressCB);
@@ -1725,11 +1722,10 @@ namespace Calvoro.PT.Core
         {
             var transport = session.Transport;
             var progCmds = transport.GetProgCommands();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
             Action<string> progressCB = (progressStr) =>
             {
-                int intProgress = int.Parse(progressStr);
-                progressCallback.OnProgress(intProgress);
+                progressCallback.OnProgress(int.Parse(progressStr));
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
             transport.AddCallback(messageID, progressCB);
@@ -1878,12 +1874,11 @@ namespace Calvoro.PT.Core
             workspaceMgr_.GetWorkspace(session.PortName).Status("Comparing");
             var transport = session.Transport;
             var progCmds = transport.GetProgCommands();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
             Action<string> progressCB = (progressStr) =>
             {
-                int intProgress = int.Parse(progressStr);
-                progressCallback.OnProgress(intProgress);
+                progressCallback.OnProgress(int.Parse(progressStr));
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
             transport.AddCallback(messageID, progressCB);
@@ -1953,12 +1948,11 @@ namespace Calvoro.PT.Core
             var transport = session.Transport;
             var progCmds = transport.GetProgCommands();
             RecordsStorage storage = new RecordsStorage();
-            Calvoro.PT.Core.IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
+            IProgressCallback progressCallback = workspaceMgr_.GetProgressCallbackInterface(session.PortName);
 
             Action<string> progressCB = (progressStr) =>
             {
-                int intProgress = int.Parse(progressStr);
-                progressCallback.OnProgress(intProgress);
+                progressCallback.OnProgress(int.Parse(progressStr));
             };
             var messageID = transport.GetMessageID(MessageID.MsgID_Progress);
             transport.AddCallback(messageID, progressCB);

@@ -103,8 +103,7 @@ namespace Calvoro.PT.Core
                         // The payload length comes from the count field, numBytes * 2 hex digits,
                         // not from the line length.
                         var payload = Utils.GetBinaryData(line.Substring(DataOffset, numBytes * 2));
-                        var recordAddr = address + recordAddress;
-                        data.AddRecord(payload.ToArray(), recordAddr);
+                        data.AddRecord(payload.ToArray(), address + recordAddress);
                         break;
                     case 1:
                         // End-of-file record; anything after it is never read.

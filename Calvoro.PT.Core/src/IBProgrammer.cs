@@ -79,7 +79,7 @@ namespace Calvoro.PT.Core
         static readonly int[] SectorTableRam = new int[]
         {
             /* flash shadow for copy ram stamm*/
-            (int)(65000)
+            65000
         };
 
         private class LpcDeviceType
@@ -295,7 +295,7 @@ namespace Calvoro.PT.Core
             while (total < sectorLength)
             {
                 // Each RAM round carries at most MaxCopySize bytes.
-                var copyLength = Math.Min(sectorLength - total, (ulong)lpcDeviceTypes[detectedDevice].MaxCopySize);
+                var copyLength = Math.Min(sectorLength - total, lpcDeviceTypes[detectedDevice].MaxCopySize);
                 var allFf = (byte)0xff;
                 for (var k = 0UL; k < copyLength; k++)
                 {
@@ -317,7 +317,7 @@ namespace Calvoro.PT.Core
                         // Prepare must be repeated before every copy command.
                         SendCommandAndConfirm("P " + sector + " " + sector, Ack, string.Format("Prepare sectors {0} {0} for writing", sector));
                         RoundCopyLength(ref rawDataLength, detectedDevice);
-                        SendCommandAndConfirm("C " + (ulong)(sectorStart + total) + " " + LpcRambase + " " + rawDataLength,
+                        SendCommandAndConfirm("C " + (sectorStart + total) + " " + LpcRambase + " " + rawDataLength,
                                               Ack,
                                               string.Format("Copy RAM to Flash flashAdress:{0}, ramAdress:{1}, numberOfBytes:{2}",
                                                             (sectorStart + total),
@@ -483,19 +483,19 @@ namespace Calvoro.PT.Core
         {
             if (copyLength <= 512)
             {
-                copyLength = (ulong)512;
+                copyLength = 512;
             }
             else if (copyLength <= 1024)
             {
-                copyLength = (ulong)1024;
+                copyLength = 1024;
             }
             else if (copyLength <= 4096)
             {
-                copyLength = (ulong)4096;
+                copyLength = 4096;
             }
             else
             {
-                copyLength = (ulong)8192;
+                copyLength = 8192;
             }
 
             if (copyLength > lpcDeviceTypes[detectedDevice].MaxCopySize)
