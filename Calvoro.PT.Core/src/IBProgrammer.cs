@@ -354,7 +354,7 @@ namespace Calvoro.PT.Core
                 data.Add(0xFF);
             }
 
-            SendCommandAndConfirm("W " + adress + " " + dataLength, "0", string.Format("Write to RAM address = {0}, length = {1}", adress, dataLength));
+            SendCommandAndConfirm("W " + adress + " " + dataLength, Ack, string.Format("Write to RAM address = {0}, length = {1}", adress, dataLength));
 
             var line = 0;
             var blockCRC = 0;
