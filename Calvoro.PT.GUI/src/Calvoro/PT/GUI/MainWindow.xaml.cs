@@ -230,12 +230,12 @@ namespace Calvoro.PT.GUI
             // Recorded before the connect attempt. The firmware upload menu uses it as its target
             // port.
             currentPortName_ = e.PortName;
-            // Not awaited; ConnectDeviceAysncSafe catches every exception so a failed connect
+            // Not awaited; ConnectDeviceAsyncSafe catches every exception so a failed connect
             // cannot escape the event handler.
-            ConnectDeviceAysncSafe(e.PortName);
+            ConnectDeviceAsyncSafe(e.PortName);
         }
 
-        private async Task ConnectDeviceAysncSafe(string portName)
+        private async Task ConnectDeviceAsyncSafe(string portName)
         {
             try
             {
@@ -330,7 +330,7 @@ namespace Calvoro.PT.GUI
         {
             workspace.AddHandler(WorkspaceControl.DownloadFirmwareEvent, new DownloadFirmwareEventHandler(WorkspaceDownloadFirmwareEventHandler));
             workspace.AddHandler(WorkspaceControl.VerifyDeviceTypeEvent, new VerifyTypeEventHandler(WorkspaceVerifyTypeEventHandler));
-            workspace.AddHandler(WorkspaceControl.ReadHwIdEvent, new ReadWhIdEventHandler(WorkspaceReadHwIdEventHandler));
+            workspace.AddHandler(WorkspaceControl.ReadHwIdEvent, new ReadHwIdEventHandler(WorkspaceReadHwIdEventHandler));
             workspace.AddHandler(WorkspaceControl.WorkspaceStartedEvent, new WorkspaceStartedEventHandler(WorkspaceStartedEventHandler));
             workspace.AddHandler(WorkspaceControl.ProgramDeviceEvent, new ProgramDeviceEventHandler(WorkspaceProgramDeviceEventHandler));
 
@@ -438,7 +438,7 @@ namespace Calvoro.PT.GUI
             }
         }
 
-        #region drang&drop events
+        #region drag&drop events
 
         /// <summary>
         /// The file goes to the first connected workspace in dictionary order, which need not be
@@ -611,7 +611,7 @@ namespace Calvoro.PT.GUI
             errorCodesHelp.ShowDlg();
         }
 
-        private async void CheckForUpdatesMenuItem_Click(object setnder, RoutedEventArgs e)
+        private async void CheckForUpdatesMenuItem_Click(object sender, RoutedEventArgs e)
         {
             bool? updateNeeded = await NeedsAnUpdate();
             // null means no newer version. false means the user declined or the dialog failed,
