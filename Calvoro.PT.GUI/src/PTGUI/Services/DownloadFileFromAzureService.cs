@@ -31,8 +31,8 @@ namespace PTGUI.Services
             if (string.IsNullOrEmpty(vMaj) || string.IsNullOrEmpty(vMin))
             {
                 requestUrl = $"{requestUrl}&isReleased={isReleased}&code={code}";
-                string v = isReleased ? "latest released version" : "latest prototype version";
-                Console.WriteLine("Trying to get software by key=" + key + " " + v);
+                string latestVersion = isReleased ? "latest released version" : "latest prototype version";
+                Console.WriteLine("Trying to get software by key=" + key + " " + latestVersion);
             }
             else {
                 requestUrl = $"{requestUrl}&versionMajor={vMaj}&versionMinor={vMin}&code={code}";
@@ -60,12 +60,12 @@ namespace PTGUI.Services
             try
             {
                 using (var response = (HttpWebResponse)httpWebRequest.GetResponse())
-                using (var reqstream = response.GetResponseStream())
-                using (var streamReader = new StreamReader(reqstream))
+                using (var responseStream = response.GetResponseStream())
+                using (var streamReader = new StreamReader(responseStream))
                 {
-                    string line = streamReader.ReadToEnd();
+                    string body = streamReader.ReadToEnd();
 
-                    using var doc = JsonDocument.Parse(line);
+                    using var doc = JsonDocument.Parse(body);
                     var root = doc.RootElement;
 
                     if (root.TryGetProperty("url", out JsonElement urlElement))
@@ -77,7 +77,7 @@ namespace PTGUI.Services
                     }
                     else
                     {
-                        result = JsonSerializer.Deserialize<SelectorResponce>(line);
+                        result = JsonSerializer.Deserialize<SelectorResponce>(body);
                     }
                 }
             }

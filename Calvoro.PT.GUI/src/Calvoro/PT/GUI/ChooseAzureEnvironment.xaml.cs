@@ -81,7 +81,7 @@ namespace Calvoro.PT.GUI
             if (!initialEnvironment.Equals(selectedEnvironment))
             {
                 this.DialogResult = true;
-                var (userEmail, expiration) = await OneConnectAuthorizationService.GetAuthorizedUser(); // if there was a logged user to One Connect, sign out from current environment
+                var (userEmail, idToken) = await OneConnectAuthorizationService.GetAuthorizedUser(); // if there was a logged user to One Connect, sign out from current environment
                 if (string.IsNullOrEmpty(userEmail) == false)
                 {
                     await OneConnectAuthorizationService.SignOutAsync();

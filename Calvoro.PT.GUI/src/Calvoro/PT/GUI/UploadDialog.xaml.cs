@@ -134,16 +134,16 @@ namespace Calvoro.PT.GUI
 
             readAreaControl.Children.Add(new Label { Content = "Address:", Margin = new Thickness(0, 5, 0, 0) });
             readAreaControl.Children.Add(new Label { Content = "0x", Margin = new Thickness(10, 5, 0, 0), Foreground = new SolidColorBrush(Colors.Gray) });
-            TextBox address_ = new TextBox { Height = 25, Width = 100, Margin = new Thickness(0, 5, 20, 0), Text = address };
-            address_.TextChanged += Utils.ValidateTextBox;
-            readAreaControl.Children.Add(address_);
+            TextBox addressTextBox = new TextBox { Height = 25, Width = 100, Margin = new Thickness(0, 5, 20, 0), Text = address };
+            addressTextBox.TextChanged += Utils.ValidateTextBox;
+            readAreaControl.Children.Add(addressTextBox);
 
 
             readAreaControl.Children.Add(new Label { Content = "Length:", Margin = new Thickness(0, 5, 0, 0) });
             readAreaControl.Children.Add(new Label { Content = "0x", Margin = new Thickness(10, 5, 0, 0), Foreground = new SolidColorBrush(Colors.Gray) });
-            TextBox length_ = new TextBox { Height = 25, Width = 100, Margin = new Thickness(0, 5, 10, 0), Text = length };
-            length_.TextChanged += Utils.ValidateTextBox;
-            readAreaControl.Children.Add(length_);
+            TextBox lengthTextBox = new TextBox { Height = 25, Width = 100, Margin = new Thickness(0, 5, 10, 0), Text = length };
+            lengthTextBox.TextChanged += Utils.ValidateTextBox;
+            readAreaControl.Children.Add(lengthTextBox);
 
             Label removeLabel = new Label
             {
