@@ -85,11 +85,10 @@ namespace PTGUI.Services
             catch (WebException ex) when (ex.Status == WebExceptionStatus.ProtocolError)
             {
                 Console.WriteLine("Error: " + ex.Message);
-                string msg = ex.Message;
                 // The server's status code is kept; 500 is used when no HTTP response is attached.
                 HttpStatusCode statusCode = (ex.Response as HttpWebResponse)?.StatusCode ?? HttpStatusCode.InternalServerError;
                 ex.Response?.Dispose();
-                result = new LixCloudErrorResponce(msg, statusCode);
+                result = new LixCloudErrorResponce(ex.Message, statusCode);
             }
 
             catch (WebException ex)

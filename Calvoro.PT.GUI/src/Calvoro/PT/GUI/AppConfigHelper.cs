@@ -74,9 +74,7 @@ namespace Calvoro.PT.GUI
 
         public static string? GetValueSetting(string key)
         {
-            string? valueString = config[key];
-
-            return valueString;
+            return config[key];
         }
 
         /// <summary>

@@ -558,8 +558,7 @@ namespace Calvoro.PT.GUI
         private void AzureFunctionUrlItem_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new ChooseAzureEnvironment();
-            Window parentWindow = GetWindow(this);
-            dialog.Owner = parentWindow;
+            dialog.Owner = GetWindow(this);
             // Changing the environment clears every workspace's user and token, so credentials
             // from the previous environment are not reused.
             if (dialog.ShowDialog() == true)
@@ -575,8 +574,7 @@ namespace Calvoro.PT.GUI
         private void AccessCodeToAzureMenuItem_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new PTGUI.EnterCodeDialog();
-            Window wnd = System.Windows.Window.GetWindow(this);
-            dialog.Owner = wnd;
+            dialog.Owner = System.Windows.Window.GetWindow(this);
             // The code is stored encrypted and decrypted only for display. When nothing is stored,
             // the dialog keeps its default value.
             var currentCode = AppConfigHelper.GetAzureDownloadFunctionCode();

@@ -59,8 +59,7 @@ namespace Calvoro.PT.GUI
         public async Task<bool> Ask(string message, [CallerMemberName] string callerName = null)
         {
             InitYesNoDialog(DialogType.AskDialog);
-            bool answer = await DoAsk(message);
-            return answer;
+            return await DoAsk(message);
         }
 
         /// <summary>

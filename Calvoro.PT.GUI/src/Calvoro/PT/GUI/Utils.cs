@@ -32,7 +32,6 @@ namespace Calvoro.PT.GUI {
         public static TextBlock CreateUnderlinedTextBlock(string text)
         {
             TextDecoration td = new TextDecoration();
-            Pen pen = new Pen();
             td.Pen = new Pen(Brushes.Gray, 1);
             td.PenThicknessUnit = TextDecorationUnit.FontRecommended;
 

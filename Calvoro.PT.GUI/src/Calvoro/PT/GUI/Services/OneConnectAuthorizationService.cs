@@ -73,7 +73,7 @@ namespace Calvoro.PT.GUI.Services
         /// </summary>
         public static void UpdateSettings()
         {
-            _settings = JsonSerializer.Deserialize<OneConnectCommunicationSettings>(AppConfigHelper.GetUserCheckConfiguration(), (JsonSerializerOptions)null);
+            _settings = JsonSerializer.Deserialize<OneConnectCommunicationSettings>(AppConfigHelper.GetUserCheckConfiguration());
             _application = PublicClientApplicationBuilder.Create(_settings.ClientId)
                        .WithB2CAuthority(_settings.AuthoritySignUpSignIn)
                        .WithRedirectUri(_settings.RedirectUri)
