@@ -14,12 +14,12 @@ namespace Calvoro.PT.GUI.Services
         public string[] ApiScopes { get; set; }
 
         /// <summary>
-        /// Name of the AddB2C tenant configured for an application.
+        /// Name of the AD B2C tenant configured for an application.
         /// </summary>
         public string TenantName { get; set; }
 
         /// <summary>
-        /// Configures the AddB2C tenant, formed using the tenant name.
+        /// Configures the AD B2C tenant, formed using the tenant name.
         /// </summary>
         public string Tenant => TenantName + ".onmicrosoft.com";
 
