@@ -14,12 +14,12 @@ namespace Calvoro.PT.GUI.Services
         public string[] ApiScopes { get; set; }
 
         /// <summary>
-        /// Name of the AddB2C tenant configured for an application.
+        /// Name of the AD B2C tenant configured for an application.
         /// </summary>
         public string TenantName { get; set; }
 
         /// <summary>
-        /// Configures the AddB2C tenant, formed using the tenant name.
+        /// Configures the AD B2C tenant, formed using the tenant name.
         /// </summary>
         public string Tenant => TenantName + ".onmicrosoft.com";
 
@@ -73,7 +73,7 @@ namespace Calvoro.PT.GUI.Services
         /// </summary>
         public static void UpdateSettings()
         {
-            _settings = JsonSerializer.Deserialize<OneConnectCommunicationSettings>(AppConfigHelper.GetUserCheckConfiguration(), (JsonSerializerOptions)null);
+            _settings = JsonSerializer.Deserialize<OneConnectCommunicationSettings>(AppConfigHelper.GetUserCheckConfiguration());
             _application = PublicClientApplicationBuilder.Create(_settings.ClientId)
                        .WithB2CAuthority(_settings.AuthoritySignUpSignIn)
                        .WithRedirectUri(_settings.RedirectUri)
