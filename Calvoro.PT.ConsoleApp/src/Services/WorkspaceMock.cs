@@ -18,7 +18,6 @@ namespace Calvoro.PT.ConsoleApp.Services
         {
             get
             {
-                var device = ProgrammingInterfaceType.GetProgInterfaceType(7);
                 return false;
             }
         }
