@@ -61,11 +61,11 @@ namespace Calvoro.PT.ConsoleApp.Services
             var targetHWId = _lixFile.Targets[0].HwId;
             var targetHWVersion = _lixFile.Targets[0].HwDataVersion;
 
-            var loadedFileIsse = felixInstrParser.Entries[0].FileInfo;
+            var loadedFileDescription = felixInstrParser.Entries[0].FileInfo;
             var loadedHWID = felixInstrParser.Entries[0].HardwareId;
             var loadedHWVersion = felixInstrParser.Entries[0].HardwareDataVersion;
 
-            _sameLixLoaded = (targetFileDescription == loadedFileIsse &&
+            _sameLixLoaded = (targetFileDescription == loadedFileDescription &&
             targetHWId == loadedHWID &&
             targetHWVersion == loadedHWVersion);
         }
