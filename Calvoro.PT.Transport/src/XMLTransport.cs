@@ -38,7 +38,7 @@ namespace Calvoro.PT.Transport
             PB_IS_BUSY
         }
 
-        private const string nackMessageFormatSting = "<IB resp='nack' type='{0}' />";
+        private const string nackMessageFormatString = "<IB resp='nack' type='{0}' />";
 
         public int ReadAttempts { get; set; }
         public int WriteAttempts { get; set; }
@@ -294,18 +294,16 @@ namespace Calvoro.PT.Transport
         int IFelixCommands.UploadInstr(uint page, out string data)
         {
             uint errorCode;
-            string str_data;
             var response = SendCommandAndHandleResponseSafe(feLixCommands.upload_instr(page));
-            feLixCommands.upload_instr_ParseResponse(response, out errorCode, out str_data);
+            feLixCommands.upload_instr_ParseResponse(response, out errorCode, out data);
             if (XMLTransportErrorCodes.Failed(errorCode))
             {
                 var message = XMLTransportErrorCodes.GetErrorMessage(errorCode);
                 log.Error(String.Format("Download_instr (page{0}) command failed: ", page) + message);
                 throw new TransportError(errorCode, message);
             }
-            data = str_data;
             // This is the length of the returned string in characters.
-            return str_data.Length;
+            return data.Length;
         }
 
         void IFelixCommands.DownloadImage(int adr, string data)
