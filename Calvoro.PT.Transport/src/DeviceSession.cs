@@ -129,14 +129,14 @@ public class DeviceSession
         // Disconnect port before rebooting into Flash mode in order to allow system to free resources
         serialPortDriver_.DisconnectPort();
 
-        // (8) Start flash mode
+        // Start flash mode
         if (!GPIO.SetProgrammingMode(programmingMode, PortInfo))
         {
             // On failure the port stays disconnected, because ReconnectPort is not reached.
             throw new Exception("Failed to set the device into programming mode");
         }
 
-        // (9) Connect port back
+        // Connect port back
         serialPortDriver_.ReconnectPort();
     }
 
