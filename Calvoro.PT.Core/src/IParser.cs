@@ -10,6 +10,6 @@ namespace Calvoro.PT.Core
         /// <summary>
         /// Reads the open stream and passes each decoded record to the storage through AddRecord.
         /// </summary>
-        void Parse(StreamReader fd, IDataStorage data);
+        void Parse(StreamReader stream, IDataStorage data);
     }
 }
