@@ -656,10 +656,10 @@ namespace Calvoro.PT.GUI
         private async Task<bool?> NeedsAnUpdate()
         {
             bool? result = null;
-            string latestVersion = await InstallerService.CheckVersionAsync();
-            if (!string.IsNullOrEmpty(latestVersion))
+            string installerSasUrl = await InstallerService.CheckVersionAsync();
+            if (!string.IsNullOrEmpty(installerSasUrl))
             {
-                VersionWarning vw = new VersionWarning(latestVersion);
+                VersionWarning vw = new VersionWarning(installerSasUrl);
                 Window window = new Window
                 {
                     Owner = this,
