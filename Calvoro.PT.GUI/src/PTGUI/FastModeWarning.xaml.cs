@@ -51,7 +51,7 @@ namespace PTGUI
             PropertyChangedEventHandler? handler = PropertyChanged;
             if (handler != null)
             {
-                //Notify classes that are monitoring the INotifyChanged event that the value has changed
+                //Notify classes that are monitoring the INotifyPropertyChanged event that the value has changed
                 handler(this, new PropertyChangedEventArgs(name));
             }
         }

@@ -86,7 +86,6 @@ public partial class PreservationAreasControl : UserControl
 
     private static void OnPreservationEditEnabledChangedCallback(System.Windows.DependencyObject obj, System.Windows.DependencyPropertyChangedEventArgs e)
     {
-        bool value = (bool)e.NewValue;
         var preservationControl = obj as PreservationAreasControl;
         preservationControl.UpdatePreservationValidationRules();
         preservationControl.UpdateAreasVisibility();
